@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace GestionHeuresConduite.Views
+{
+    public partial class LectureCarteView : UserControl
+    {
+        public LectureCarteView()
+        {
+            InitializeComponent();
+        }
+    }
+}
