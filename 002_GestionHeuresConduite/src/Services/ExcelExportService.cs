@@ -116,7 +116,7 @@ namespace GestionHeuresConduite.Services
             // Files are written to the user's temp folder and the full path is returned. The
             // caller is responsible for moving or opening the file.
             var filePath = Path.Combine(Path.GetTempPath(), nomFichier);
-            await package.SaveAsAsync(new FileInfo(filePath));
+            package.SaveAs(new FileInfo(filePath));
             return filePath;
         }
 
@@ -440,7 +440,7 @@ namespace GestionHeuresConduite.Services
             // The name is unique to the second and does not include the period or the driver,
             // unlike the activity export.
             var tempFilePath = Path.Combine(Path.GetTempPath(), $"Talsanex_Resume_{DateTime.Now:yyyyMMddHHmmss}.xlsx");
-            await package.SaveAsAsync(new FileInfo(tempFilePath));
+            package.SaveAs(new FileInfo(tempFilePath));
             return tempFilePath;
         }
     }

@@ -360,7 +360,7 @@ namespace GestionHeuresConduite.Services
                 DateTime? dateReference = _conducteurActuel?.DateDelivranceCarte;
                 
                 // Parser les distances depuis les données d'activité
-                var distances = TachygrapheParser.ParserDistancesQuotidiennes(_dernieresDonneesActivites, idConducteur: 1, dateReference: dateReference);
+                var distances = TachygrapheParser.ParserDistancesQuotidiennes(_dernieresDonneesActivites, conducteurId: 1, dateDelivranceCarte: dateReference);
                 
                 return distances;
             }

@@ -1115,7 +1115,7 @@ namespace GestionHeuresConduite.Services
                 foreach (var act in activsdelaPeriode)
                 {
                     // Accumuler le travail
-                    if (act.TypeActivite == TypeActivite.Travail || act.TypeActivite == TypeActivite.AutreTravail)
+                    if (act.TypeActivite == TypeActivite.Conduite || act.TypeActivite == TypeActivite.AutreTravail)
                     {
                         if (!debutTravailConsecutif.HasValue)
                             debutTravailConsecutif = act.DateHeureDebut;
@@ -1159,7 +1159,7 @@ namespace GestionHeuresConduite.Services
                             // are already joined.
                             if (actCheck.DateHeureDebut >= debutTravailConsecutif.Value)
                             {
-                                if (actCheck.TypeActivite == TypeActivite.Travail || actCheck.TypeActivite == TypeActivite.AutreTravail)
+                                if (actCheck.TypeActivite == TypeActivite.Conduite || actCheck.TypeActivite == TypeActivite.AutreTravail)
                                 {
                                     deeAccumule += actCheck.DateHeureFin - actCheck.DateHeureDebut;
                                     
@@ -1299,7 +1299,7 @@ namespace GestionHeuresConduite.Services
                 foreach (var act in activsdelaPeriode)
                 {
                     // Accumuler le travail
-                    if (act.TypeActivite == TypeActivite.Travail || act.TypeActivite == TypeActivite.AutreTravail)
+                    if (act.TypeActivite == TypeActivite.Conduite || act.TypeActivite == TypeActivite.AutreTravail)
                     {
                         if (!debutTravailConsecutif.HasValue)
                             debutTravailConsecutif = act.DateHeureDebut;
@@ -1339,7 +1339,7 @@ namespace GestionHeuresConduite.Services
                         {
                             if (actCheck.DateHeureDebut >= debutTravailConsecutif.Value)
                             {
-                                if (actCheck.TypeActivite == TypeActivite.Travail || actCheck.TypeActivite == TypeActivite.AutreTravail)
+                                if (actCheck.TypeActivite == TypeActivite.Conduite || actCheck.TypeActivite == TypeActivite.AutreTravail)
                                 {
                                     deeAccumule += actCheck.DateHeureFin - actCheck.DateHeureDebut;
                                     
@@ -1448,9 +1448,9 @@ namespace GestionHeuresConduite.Services
                     continue;
                 }
 
-                // Only TypeActivite.Travail counts toward continuous driving here. Other types
+                // Only TypeActivite.Conduite counts toward continuous driving here. Other types
                 // leave the running total unchanged.
-                if (act.TypeActivite == TypeActivite.Travail)
+                if (act.TypeActivite == TypeActivite.Conduite)
                 {
                     if (!debutConduiteContinue.HasValue)
                     {
@@ -1513,7 +1513,7 @@ namespace GestionHeuresConduite.Services
                         merged.Add((act.DateHeureDebut, act.DateHeureFin, "repos"));
                     }
                 }
-                else if (act.TypeActivite == TypeActivite.Travail || act.TypeActivite == TypeActivite.AutreTravail)
+                else if (act.TypeActivite == TypeActivite.Conduite || act.TypeActivite == TypeActivite.AutreTravail)
                 {
                     merged.Add((act.DateHeureDebut, act.DateHeureFin, "travail"));
                 }
@@ -1605,7 +1605,7 @@ namespace GestionHeuresConduite.Services
                 if (reposJournalier.Count == 0)
                 {
                     // Pas de repos journalier → traiter comme une période continue
-                    var travail = activitesJour.Where(a => a.TypeActivite == TypeActivite.Travail || a.TypeActivite == TypeActivite.AutreTravail).ToList();
+                    var travail = activitesJour.Where(a => a.TypeActivite == TypeActivite.Conduite || a.TypeActivite == TypeActivite.AutreTravail).ToList();
                     if (travail.Count > 0)
                     {
                         var debut = travail.First();
@@ -1656,7 +1656,7 @@ namespace GestionHeuresConduite.Services
                     // Vérifier amplitude de chaque période
                     foreach (var periode in periodesJour)
                     {
-                        var travail = periode.Where(a => a.TypeActivite == TypeActivite.Travail || a.TypeActivite == TypeActivite.AutreTravail).ToList();
+                        var travail = periode.Where(a => a.TypeActivite == TypeActivite.Conduite || a.TypeActivite == TypeActivite.AutreTravail).ToList();
                         if (travail.Count > 0)
                         {
                             var debut = travail.First();
@@ -1700,7 +1700,7 @@ namespace GestionHeuresConduite.Services
                 // An activity qualifies when either its start or its end lies between 21:00 and
                 // 06:00. Its whole duration is then counted, including any daytime part.
                 var travailNuit = activitesJour.Where(a =>
-                    (a.TypeActivite == TypeActivite.Travail || a.TypeActivite == TypeActivite.AutreTravail) &&
+                    (a.TypeActivite == TypeActivite.Conduite || a.TypeActivite == TypeActivite.AutreTravail) &&
                     (a.DateHeureDebut.Hour >= 21 || a.DateHeureDebut.Hour < 6 ||
                      a.DateHeureFin.Hour >= 21 || a.DateHeureFin.Hour < 6)
                 ).ToList();

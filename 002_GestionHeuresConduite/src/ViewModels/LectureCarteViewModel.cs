@@ -187,7 +187,7 @@ namespace GestionHeuresConduite.ViewModels
                 if (EstConnecte)
                 {
                     bool carteDetectee = await _lecteurCarteService.VerifierPresenceCarteAsync();
-                    StatutLecteur = carteDetectee ? StatutLecteur.CarteInseree : StatutLecteur.LecteurConnecteAttenteCarte;
+                    StatutLecteur = carteDetectee ? StatutLecteur.LecteurAvecCarte : StatutLecteur.LecteurSansCarte;
                 }
                 else
                 {

@@ -440,7 +440,7 @@ namespace GestionHeuresConduite.ViewModels
                     var carteDetectee = await _lecteurCarteService.VerifierPresenceCarteAsync();
                     // Connected without a card means ready to read; any exception in detection is
                     // reported as no reader.
-                    StatutLecteur = carteDetectee ? StatutLecteur.CartePresente : StatutLecteur.PretALire;
+                    StatutLecteur = carteDetectee ? StatutLecteur.LecteurAvecCarte : StatutLecteur.LecteurSansCarte;
                 }
                 else
                 {

@@ -19,7 +19,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace GestionHeuresConduite.ViewModels
 {
-    public class SupportViewModel : ViewModelBase
+    public partial class SupportViewModel : ViewModelBase
     {
         private readonly GestionHeuresContext _context;
         private readonly Conducteur _conducteur;
