@@ -25,7 +25,7 @@ namespace GestionHeuresConduite.ViewModels
         private readonly Conducteur _conducteur;
 
         // URL du bot Discord API
-        private const string DISCORD_BOT_API_URL = "http://bot.support-tickets.example";
+        private static readonly string DISCORD_BOT_API_URL = Environment.GetEnvironmentVariable("TALSANEX_SUPPORT_URL") ?? "http://bot.support-tickets.example";
         
         // Lien d'invitation du serveur Discord (pour rejoindre)
         private const string DISCORD_SERVER_INVITE = "https://discord.gg/EXAMPLE_INVITE";
@@ -234,7 +234,8 @@ namespace GestionHeuresConduite.ViewModels
                     Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Talsanex", "GestionHeures.db"),
                     Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Talsanex", "gestion_heures.db"),
                     Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Talsanex", "GestionHeures.db"),
-                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Talsanex", "gestion_heures.db")
+                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Talsanex", "gestion_heures.db"),
+                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GestionHeuresConduite", "gestion_heures.db")
                 };
 
                 string? dbOriginal = null;
