@@ -27,7 +27,7 @@ namespace GestionHeuresConduite.Services
 
     public static class UpdateService
     {
-        private static readonly string UPDATE_URL = Environment.GetEnvironmentVariable("TALSANEX_UPDATE_URL") ?? "https://talsanex.example/update.json";
+        private static string UPDATE_URL => Environment.GetEnvironmentVariable("TALSANEX_UPDATE_URL") ?? "https://talsanex.example/update.json";
 
         /// <summary>
         /// Récupère la version depuis version.txt

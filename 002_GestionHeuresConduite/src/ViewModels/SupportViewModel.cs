@@ -25,7 +25,7 @@ namespace GestionHeuresConduite.ViewModels
         private readonly Conducteur _conducteur;
 
         // URL du bot Discord API
-        private static readonly string DISCORD_BOT_API_URL = Environment.GetEnvironmentVariable("TALSANEX_SUPPORT_URL") ?? "http://bot.support-tickets.example";
+        private static string DISCORD_BOT_API_URL => Environment.GetEnvironmentVariable("TALSANEX_SUPPORT_URL") ?? "http://bot.support-tickets.example";
         
         // Lien d'invitation du serveur Discord (pour rejoindre)
         private const string DISCORD_SERVER_INVITE = "https://discord.gg/EXAMPLE_INVITE";
