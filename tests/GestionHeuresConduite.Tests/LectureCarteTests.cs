@@ -22,6 +22,7 @@ public class LectureCarteTests
     public async Task LaCarteEstLueEnEntierParLeLecteur()
     {
         Environment.SetEnvironmentVariable("PCSC_CARTE", EcrireCarte());
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Environnement.NouveauDossier());
         var service = new LecteurCarteService();
 
         var lecteurs = await service.ObtenirPortsDisponiblesAsync();
@@ -54,6 +55,8 @@ public class LectureCarteTests
         Assert.Equal(attendues, activites.Select(a => (a.TypeActivite, a.DateHeureDebutUtc, a.DateHeureFinUtc)));
         var paris = TimeZoneInfo.FindSystemTimeZoneById("Romance Standard Time");
         Assert.All(activites, a => Assert.Equal(TimeZoneInfo.ConvertTimeFromUtc(a.DateHeureDebutUtc, paris), a.DateHeureDebutLocale));
+        var export = Directory.GetFiles(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GestionHeuresConduite", "exports")).Single();
+        Assert.Equal(11, System.Text.Json.JsonDocument.Parse(File.ReadAllText(export)).RootElement.GetProperty("nombreActivites").GetInt32());
 
         var vehicule = Assert.Single(await service.LireVehiculesUtilisesAsync());
         Assert.Equal("AB-123-CD", vehicule.Immatriculation);

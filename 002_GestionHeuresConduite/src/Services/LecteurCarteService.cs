@@ -548,6 +548,7 @@ namespace GestionHeuresConduite.Services
                     
                     if (activites.Count > 0)
                     {
+                        await SauvegarderActivitesJsonAsync(activites);
                         RapporterProgression(100, $"{activites.Count} activités lues");
                         return activites;
                     }
