@@ -7,15 +7,15 @@ using System.Linq;
 
 namespace PCSC
 {
-    public enum SCardScope { User, Terminal, System }
+    public enum SCardScope { System }
 
-    public enum SCardShareMode { Exclusive = 1, Shared = 2, Direct = 3 }
-
-    [Flags]
-    public enum SCardProtocol { Unset = 0, T0 = 1, T1 = 2, Raw = 4, Any = T0 | T1 }
+    public enum SCardShareMode { Shared = 2 }
 
     [Flags]
-    public enum SCRState { Unaware = 0, Ignore = 1, Changed = 2, Unknown = 4, Unavailable = 8, Empty = 16, Present = 32 }
+    public enum SCardProtocol { T0 = 1, T1 = 2, Any = T0 | T1 }
+
+    [Flags]
+    public enum SCRState { Unaware = 0, Empty = 16, Present = 32 }
 
     public class SCardReaderState
     {

@@ -6,18 +6,12 @@ using System.Linq;
 
 namespace PCSC.Iso7816
 {
-    public enum IsoCase { Case1, Case2Short, Case3Short, Case4Short }
+    public enum IsoCase { Case2Short, Case3Short }
 
     public class CommandApdu
     {
-        public CommandApdu(IsoCase isoCase, SCardProtocol protocol)
-        {
-            Case = isoCase;
-            Protocol = protocol;
-        }
+        public CommandApdu(IsoCase isoCase, SCardProtocol protocol) { }
 
-        public IsoCase Case { get; }
-        public SCardProtocol Protocol { get; }
         public byte CLA { get; set; }
         public byte INS { get; set; }
         public byte P1 { get; set; }
