@@ -24,7 +24,7 @@ public class MiseAJourTests
         var port = ((IPEndPoint)ecoute.LocalEndpoint).Port;
         ecoute.Stop();
 
-        var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+        var info = new ProcessStartInfo("dotnet");
         foreach (var argument in new[] { Path.Combine(AppContext.BaseDirectory, "ServeurTalsanex.dll"), "--urls", $"http://127.0.0.1:{port}", "--releases", releases, "--tickets", Environnement.NouveauDossier() })
             info.ArgumentList.Add(argument);
         using var serveur = Process.Start(info)!;
