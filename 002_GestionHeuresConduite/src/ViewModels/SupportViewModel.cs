@@ -267,6 +267,7 @@ namespace GestionHeuresConduite.ViewModels
                     try
                     {
                         File.Copy(dbOriginal, dbTemp, true);
+                        if (File.Exists(dbOriginal + "-wal")) File.Copy(dbOriginal + "-wal", dbTemp + "-wal", true);
                         copySuccess = true;
                         break;
                     }
@@ -286,7 +287,7 @@ namespace GestionHeuresConduite.ViewModels
                 await Task.Delay(500);
 
                 // Anonymiser la copie
-                var connectionString = $"Data Source={dbTemp}";
+                var connectionString = $"Data Source={dbTemp};Pooling=False";
                 using (var connection = new Microsoft.Data.Sqlite.SqliteConnection(connectionString))
                 {
                     await connection.OpenAsync();
