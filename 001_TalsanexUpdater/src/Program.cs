@@ -215,6 +215,11 @@ namespace TalsanexUpdater
             Info($"  Extraction de {Path.GetFileName(zipPath)}...");
             Info($"  Taille de l'archive : {new FileInfo(zipPath).Length / 1024 / 1024} MB");
 
+            // Fichiers de l'application déjà remplacés ou ajoutés, et copie de ceux qu'ils
+            // remplacent, pour remettre l'ancienne version entière si la copie échoue
+            var fichiersCopies = new List<string>();
+            string sauvegardeDir = Path.Combine(Path.GetTempPath(), $"TalsanexAncien_{Guid.NewGuid()}");
+
             try
             {
                 // Exclure l'updater pendant la copie
@@ -261,7 +266,13 @@ namespace TalsanexUpdater
                     
                     try
                     {
+                        if (File.Exists(destinationFile))
+                        {
+                            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(sauvegardeDir, relativePath))!);
+                            File.Copy(destinationFile, Path.Combine(sauvegardeDir, relativePath), true);
+                        }
                         File.Copy(sourceFile, destinationFile, true);
+                        fichiersCopies.Add(relativePath);
                         Info($"  → Copié : {Path.GetFileName(sourceFile)}");
                     }
                     catch (Exception copyEx)
@@ -280,6 +291,8 @@ namespace TalsanexUpdater
                 
                 // Nettoyer le répertoire temporaire
                 Directory.Delete(tempExtractDir, true);
+                if (Directory.Exists(sauvegardeDir))
+                    Directory.Delete(sauvegardeDir, true);
                 
                 Info($"  → {Directory.GetFiles(appDirectory).Length} fichiers dans le répertoire final");
             }
@@ -287,6 +300,17 @@ namespace TalsanexUpdater
             {
                 Error($"Erreur lors de l'extraction : {ex.Message}");
                 Error($"Détails : {ex}");
+
+                // Remettre les fichiers déjà remplacés, pour relancer l'ancienne version entière
+                foreach (var relatif in fichiersCopies)
+                {
+                    string ancien = Path.Combine(sauvegardeDir, relatif);
+                    if (File.Exists(ancien))
+                        File.Copy(ancien, Path.Combine(appDirectory, relatif), true);
+                    else
+                        File.Delete(Path.Combine(appDirectory, relatif));
+                }
+                Info($"  → {fichiersCopies.Count} fichier(s) remis dans leur version précédente");
                 throw;
             }
         }

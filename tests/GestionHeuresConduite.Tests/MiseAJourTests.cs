@@ -3,6 +3,7 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using GestionHeuresConduite.Services;
+using GestionHeuresConduite.ViewModels;
 using Xunit;
 
 namespace GestionHeuresConduite.Tests;
@@ -39,6 +40,14 @@ public class MiseAJourTests
             Assert.Equal("9.9.9", miseAJour!.Version);
             Assert.Equal($"http://127.0.0.1:{port}/releases/9.9.9.zip", miseAJour.DownloadUrl);
 
+            // The dialog's buttons are off while its download runs, and on again once it has failed.
+            var dialogue = new UpdateNotificationViewModel(new UpdateInfo { Version = "9.9.9", DownloadUrl = $"http://127.0.0.1:{port}/releases/absente.zip" });
+            var boutonsActifs = new List<bool>();
+            dialogue.DownloadCommand.CanExecuteChanged += (_, _) => boutonsActifs.Add(dialogue.CloseCommand.CanExecute(null));
+            dialogue.DownloadCommand.Execute(null);
+            await Environnement.AttendreAsync(() => !dialogue.IsDownloading);
+            Assert.Equal(new[] { false, true }, boutonsActifs);
+
             int dernierPourcentage = -1;
             var zip = await UpdateService.DownloadUpdateAsync(miseAJour.DownloadUrl, new ProgresSynchrone(e => dernierPourcentage = e.ProgressPercentage));
             Assert.NotNull(zip);
@@ -64,7 +73,7 @@ public class MiseAJourTests
     }
 
     [Fact]
-    public void LUpdaterSansArgumentsOuSansArchiveNeChangeRien()
+    public void LUpdaterSansArgumentsSansArchiveOuEnEchecNeChangeRien()
     {
         var application = Environnement.NouveauDossier();
         File.WriteAllText(Path.Combine(application, "version.txt"), "1.0.2");
@@ -75,6 +84,23 @@ public class MiseAJourTests
         var (_, sortie) = Environnement.Executer("TalsanexUpdater.dll", Environnement.NouveauDossier(), application, Path.Combine(application, "absente.zip"), "9.9.9");
         Assert.Contains("Archive non trouvée", sortie);
         Assert.Equal(new[] { "version.txt" }, Directory.GetFiles(application).Select(Path.GetFileName));
+        Assert.Equal("1.0.2", File.ReadAllText(Path.Combine(application, "version.txt")));
+
+        // A later file that cannot be written: the ones already copied are put back as they were.
+        File.WriteAllText(Path.Combine(application, "GestionHeuresConduite.dll"), "ancien programme");
+        File.WriteAllText(Path.Combine(application, "Donnees"), "un fichier, pas un dossier");
+        var source = Environnement.NouveauDossier();
+        File.WriteAllText(Path.Combine(source, "GestionHeuresConduite.dll"), "nouveau programme");
+        File.WriteAllText(Path.Combine(source, "Lisez-moi.txt"), "nouvelle notice");
+        Directory.CreateDirectory(Path.Combine(source, "Donnees"));
+        File.WriteAllText(Path.Combine(source, "Donnees", "carte.txt"), "nouvelles données");
+        var zip = Path.Combine(Environnement.NouveauDossier(), "9.9.9.zip");
+        ZipFile.CreateFromDirectory(source, zip);
+
+        var (_, echec) = Environnement.Executer("TalsanexUpdater.dll", Environnement.NouveauDossier(), application, zip, "9.9.9");
+        Assert.Contains("Mise à jour échouée", echec);
+        Assert.Equal("ancien programme", File.ReadAllText(Path.Combine(application, "GestionHeuresConduite.dll")));
+        Assert.False(File.Exists(Path.Combine(application, "Lisez-moi.txt")));
         Assert.Equal("1.0.2", File.ReadAllText(Path.Combine(application, "version.txt")));
     }
 

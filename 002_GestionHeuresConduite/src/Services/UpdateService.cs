@@ -32,7 +32,7 @@ namespace GestionHeuresConduite.Services
         /// <summary>
         /// Récupère la version depuis version.txt
         /// </summary>
-        private static string GetCurrentVersion()
+        internal static string GetCurrentVersion()
         {
             try
             {
@@ -218,13 +218,13 @@ namespace GestionHeuresConduite.Services
 
                 // Lancer l'updater avec la console visible pour voir les logs
                 // SANS UseShellExecute (nécessaire pour Environment.CurrentDirectory dans l'updater)
-                // Utiliser directement les chemins absolus sans guillemets supplémentaires
+                // Les arguments sont passés un par un, pour qu'un chemin avec espaces reste entier
                 try
                 {
                     Process.Start(new ProcessStartInfo
                     {
                         FileName = updaterPath,
-                        Arguments = $"{appDirectory} {zipPath} {newVersion}",
+                        ArgumentList = { appDirectory, zipPath, newVersion },
                         UseShellExecute = false,
                         CreateNoWindow = false, // Afficher la console pour voir les logs
                         WorkingDirectory = appDirectory

@@ -38,7 +38,15 @@ namespace GestionHeuresConduite.ViewModels
         public bool IsDownloading
         {
             get => _isDownloading;
-            set => SetProperty(ref _isDownloading, value);
+            set
+            {
+                // The buttons follow the download: both are queried again whenever it starts or ends.
+                if (SetProperty(ref _isDownloading, value))
+                {
+                    DownloadCommand.NotifyCanExecuteChanged();
+                    CloseCommand.NotifyCanExecuteChanged();
+                }
+            }
         }
 
         private int _downloadProgress;
@@ -48,8 +56,8 @@ namespace GestionHeuresConduite.ViewModels
             set => SetProperty(ref _downloadProgress, value);
         }
 
-        public ICommand DownloadCommand { get; }
-        public ICommand CloseCommand { get; }
+        public IRelayCommand DownloadCommand { get; }
+        public IRelayCommand CloseCommand { get; }
 
         private readonly UpdateInfo _updateInfo;
 
@@ -62,7 +70,7 @@ namespace GestionHeuresConduite.ViewModels
             // Initialiser les propriétés
             _title = "Une mise à jour est disponible";
             _version = $"v{updateInfo.Version}";
-            _message = $"Version actuelle : v1.0.2 • Taille : {updateInfo.FileSize}";
+            _message = $"Version actuelle : v{UpdateService.GetCurrentVersion()} • Taille : {updateInfo.FileSize}";
 
             // Both commands are disabled while IsDownloading is true, so the dialog cannot be
             // closed and no second download can start while a transfer is running.
