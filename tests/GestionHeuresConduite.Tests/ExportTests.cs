@@ -58,7 +58,9 @@ public class ExportTests
         LogService.Info(marque);
         LogService.Error("Échec simulé", new InvalidOperationException("carte illisible"));
 
+        DebugHelper.HexDump(new byte[] { 0x41, 0x42, 0x00 }, marque);
         Assert.Contains($"[INFO] {marque}", File.ReadAllText(LogService.ObtenirCheminLog()));
+        Assert.Contains($"[DEBUG] {marque} 0000: 41 42 00 {new string(' ', 39)}AB.", LogService.ObtenirLogs());
         Assert.Contains("carte illisible", LogService.ObtenirLogs());
 
         var copie = Path.Combine(Environnement.NouveauDossier(), "logs.txt");

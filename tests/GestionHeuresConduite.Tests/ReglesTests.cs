@@ -35,6 +35,19 @@ public class ReglesTests
     }
 
     [Fact]
+    public void LesDistancesSeLisentQuandLeTamponCirculaireRevientAuDebut()
+    {
+        // Three records of 14 bytes stored R2 R3 R1: the oldest at the end, the newest in the middle.
+        var repos = new[] { (TypeActivite.Repos, 0) };
+        var lineaire = ImageCarte.Activites((Jour1, 100, repos), (Jour2, 200, repos), (Jour2.AddDays(1), 300, repos));
+        var circulaire = new byte[] { 0, 28, 0, 14 }.Concat(lineaire[18..46]).Concat(lineaire[4..18]).ToArray();
+
+        var distances = TachygrapheParser.ParserDistancesQuotidiennes(circulaire, 1);
+
+        Assert.Equal(new[] { (Jour2.AddDays(1), 300), (Jour2, 200), (Jour1, 100) }, distances.Select(d => (d.Date, d.DistanceKm)));
+    }
+
+    [Fact]
     public void UneActiviteQuiPasseMinuitEstCoupeeParJour()
     {
         var soir = new DateTime(2026, 3, 4, 22, 0, 0);

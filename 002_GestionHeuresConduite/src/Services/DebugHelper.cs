@@ -18,8 +18,8 @@ public static class DebugHelper
         if (data == null || data.Length == 0)
             return;
 
-        // Each row covers 16 bytes and starts with its offset as 4 hex digits; for example, offset
-        // 32 prints "0020:".
+        // Each row covers 16 bytes and is written to the log after the title, starting with its
+        // offset as 4 hex digits; for example, offset 32 prints "0020:".
         for (int i = 0; i < data.Length; i += 16)
         {
             var hex = new StringBuilder();
@@ -44,6 +44,8 @@ public static class DebugHelper
                     hex.Append("   ");
                 }
             }
+
+            LogService.Log("DEBUG", $"{titre} {hex}{ascii}");
         }
     }
 }

@@ -121,6 +121,11 @@ namespace GestionHeuresConduite.Services
                     _isoReaderPCSC.Dispose();
                     _isoReaderPCSC = null;
                 }
+                if (_cardReaderPCSC != null)
+                {
+                    _cardReaderPCSC.Dispose();
+                    _cardReaderPCSC = null;
+                }
                 if (_contextPCSC != null)
                 {
                     _contextPCSC.Dispose();
@@ -137,6 +142,10 @@ namespace GestionHeuresConduite.Services
                 }
                 
                 _estConnecte = false;
+                // What was read from the previous card is not kept for the next one.
+                _conducteurActuel = null;
+                _donneesActivitesCache = null;
+                _dernieresDonneesActivites = null;
             }
             catch (Exception)
             {
@@ -222,9 +231,8 @@ namespace GestionHeuresConduite.Services
                     
                     // Étape 2 : SELECT EF 0520 pour l'identification
                     CommandApdu cmdSelectEF;
-                    // EF 0520 is selected only when the application select returned 9000.
-                    // Otherwise READ BINARY runs against whatever file is currently selected on
-                    // the card.
+                    // EF 0520 is selected only when the application select returned 9000, and
+                    // nothing is read unless both selects succeeded.
                     if (sw12OkSelectApp)
                     {
                         cmdSelectEF = new CommandApdu(IsoCase.Case3Short, SCardProtocol.T0 | SCardProtocol.T1)
@@ -235,10 +243,10 @@ namespace GestionHeuresConduite.Services
                             P2 = 0x0C,  // No data in response (ISO 7816)
                             Data = new byte[] { 0x05, 0x20 } // ✅ 0520 : identification
                         };
-                        // The status of this SELECT is not checked. A failed select only shows up
-                        // as an error on the first READ BINARY, which ends the loop with no data.
-                        _isoReaderPCSC.Transmit(cmdSelectEF);
+                        sw12OkSelectApp = _isoReaderPCSC.Transmit(cmdSelectEF) is { SW1: 0x90, SW2: 0x00 };
                     }
+                    if (!sw12OkSelectApp)
+                        return null;
                     
                     RapporterProgression(60, "Lecture des données d'identification...");
                     
@@ -493,9 +501,10 @@ namespace GestionHeuresConduite.Services
                     }
                     
                     // This flag reflects the last SELECT that was sent, which is the EF select
-                    // when the application select succeeded. The reads below are sent whatever its
-                    // value.
+                    // when the application select succeeded. Nothing is read when it failed.
                     bool sw12OkSelectApp = responseSelectApp.SW1 == 0x90 && responseSelectApp.SW2 == 0x00;
+                    if (!sw12OkSelectApp)
+                        return new List<Activite>();
                     
                     RapporterProgression(50, "Lecture des données d'activité...");
                     
@@ -545,6 +554,8 @@ namespace GestionHeuresConduite.Services
                     // the method falls through and returns an empty list without a final progress
                     // report.
                     var activites = TachygrapheParser.ParserActivitesFrancaises(donneesArray, 1, dateDelivranceCarte);
+                    // Only activities starting within the requested dates are returned.
+                    activites = activites.Where(a => (dateDebut == null || a.DateHeureDebut >= dateDebut) && (dateFin == null || a.DateHeureDebut <= dateFin)).ToList();
                     
                     if (activites.Count > 0)
                     {

@@ -17,7 +17,7 @@ namespace GestionHeuresConduite.Services
         public static class FileIds
         {
             /// <summary>IC Identification</summary>
-            public const ushort IC = 0x0520;
+            public const ushort IC = 0x0005;
 
             /// <summary>Application Identification</summary>
             public const ushort APPLICATION_IDENTIFICATION = 0x0501;

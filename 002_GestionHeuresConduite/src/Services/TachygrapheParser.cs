@@ -120,10 +120,10 @@ namespace GestionHeuresConduite.Services
                 }
 
                 // Lire PaysEmission (bytes 141-142)
-                if (donnees.Length >= 143)
+                if (donnees.Length < 145)
                 {
-                    // This reads the same bytes 141-142 that the BCD date block uses when the file
-                    // is 145 bytes or longer.
+                    // Only in the 143-byte layout: from 145 bytes on, bytes 141-144 hold the BCD
+                    // birth date read above.
                     conducteur.PaysEmission = Encoding.ASCII.GetString(donnees, 141, 2).Trim().ToUpper();
                 }
 
@@ -237,12 +237,12 @@ namespace GestionHeuresConduite.Services
                     offset = offset - previousRecordLength;
                     
                     // Stepping back past the start of the data area wraps to the end of the
-                    // circular buffer. With 4 header bytes, a 1000-byte file and offset -20, the
-                    // new offset is 4 + 996 - 20 = 980.
+                    // circular buffer. With 4 header bytes, a 1000-byte file and a step landing 20
+                    // bytes before the data area (offset -16), the new offset is -16 + 996 = 980.
                     if (offset < index)
                     {
                         int tailleCircularBuffer = donnees.Length - index;
-                        offset = index + tailleCircularBuffer + offset; // Reboucler dans le buffer circulaire
+                        offset = tailleCircularBuffer + offset; // Reboucler dans le buffer circulaire
                     }
 
                     if (offset < index || offset >= index + donnees.Length - 8)
@@ -487,11 +487,11 @@ namespace GestionHeuresConduite.Services
 
                 // Parser les activités activityChangeInfo (CHAQUE 2 bytes = 1 changement d'activité)
                 // Offset actuel pointe après DayDistance, dans les activityChangeInfo
-                int activityDataLength = record.RecordLength - 10; // RecordLength - (4+2+2+2 header)
+                int activityDataLength = record.RecordLength - 12; // RecordLength - (2+2+4+2+2 header)
 
-                // Fewer than 10 activity bytes, meaning fewer than 5 changes, produces a single
-                // rest activity covering the whole UTC day, from 00:00:00 to 23:59:59.
-                if (activityDataLength < 10)
+                // A record without any activity change produces a single rest activity covering
+                // the whole UTC day, from 00:00:00 to 23:59:59.
+                if (activityDataLength < 2)
                 {
                     // Enregistrement sans activités - toute la journée en repos
                     var timeZoneRomance = TimeZoneInfo.FindSystemTimeZoneById("Romance Standard Time");
@@ -668,6 +668,16 @@ namespace GestionHeuresConduite.Services
                     
                     activites.Add(activity);
                 }
+            }
+
+            // The last change of the day lasts until 23:59:59, or until now on the card's latest day.
+            if (activites.Count > 0)
+            {
+                var finDerniere = baseDate.Date.AddDays(1).AddSeconds(-1);
+                if (estDernierJour && DateTime.UtcNow < finDerniere)
+                    finDerniere = DateTime.UtcNow;
+                activites[activites.Count - 1].DateHeureFinUtc = finDerniere;
+                activites[activites.Count - 1].DateHeureFinLocale = TimeZoneInfo.ConvertTimeFromUtc(finDerniere, timeZoneRomance);
             }
 
             return activites;
@@ -849,10 +859,10 @@ namespace GestionHeuresConduite.Services
                 for (int i = 0; i < nbRecords && index + 24 <= donnees.Length; i++)
                 {
                     byte typeEvenement = donnees[index];
-                    // Start and end are read at offsets 1 and 5 of each 24-byte record, with dates
-                    // only, because LireTimeReal drops the time. The remaining bytes are not read.
-                    DateTime dateDebut = LireTimeReal(donnees, index + 1);
-                    DateTime dateFin = LireTimeReal(donnees, index + 5);
+                    // Start and end are read at offsets 1 and 5 of each 24-byte record, with their
+                    // time of day. The remaining bytes are not read.
+                    DateTime dateDebut = LireTimeRealComplet(donnees, index + 1);
+                    DateTime dateFin = LireTimeRealComplet(donnees, index + 5);
 
                     string typeEvt = ConvertirCodeEvenement(typeEvenement);
 
