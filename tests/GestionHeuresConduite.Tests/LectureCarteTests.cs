@@ -1,5 +1,6 @@
 using GestionHeuresConduite.Models;
 using GestionHeuresConduite.Services;
+using GestionHeuresConduite.ViewModels;
 using Xunit;
 
 namespace GestionHeuresConduite.Tests;
@@ -75,6 +76,23 @@ public class LectureCarteTests
 
         var distances = await service.LireDistancesQuotidiennesAsync();
         Assert.Equal(new[] { (Jour3, 95), (Jour2, 180), (Jour1, 215) }, distances.Select(d => (d.Date, d.DistanceKm)));
+    }
+
+    [Fact]
+    public async Task LEcranDeLectureResteDeconnecteJusquALaProchaineConnexion()
+    {
+        Environment.SetEnvironmentVariable("PCSC_CARTE", EcrireCarte());
+        using var context = await Environnement.NouvelleBaseAsync();
+        var vm = new LectureCarteViewModel(context, new LecteurCarteService());
+        await Environnement.AttendreAsync(() => vm.StatutLecteur == StatutLecteur.LecteurAvecCarte);
+
+        await vm.DeconnecterCommand.ExecuteAsync(null);
+        await Task.Delay(2500);
+        Assert.False(vm.EstConnecte);
+
+        await vm.ConnecterCommand.ExecuteAsync(null);
+        Assert.True(vm.EstConnecte);
+        vm.Arreter();
     }
 
     [Fact]

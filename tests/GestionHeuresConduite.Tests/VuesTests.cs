@@ -61,10 +61,15 @@ public class VuesTests
         Assert.Equal(195, vm.Statistiques.TempsConduiteAujourdhui);
         Assert.Equal(240, vm.Statistiques.DistanceAujourdhui);
 
+        // Quick clicks: the last period asked for is the one shown.
         var semaine = vm.PeriodeCourante;
         vm.DateSuivanteCommand.Execute(null);
+        vm.DateSuivanteCommand.Execute(null);
+        vm.DatePrecedenteCommand.Execute(null);
         await Environnement.AttendreAsync(() => !vm.EstEnChargement);
-        Assert.NotEqual(semaine, vm.PeriodeCourante);
+        Assert.Equal("", vm.MessageErreur);
+        Assert.Equal(PeriodeHelper.FormaterPeriode(ModeVue.Semaine, Aujourdhui.AddDays(7)), vm.PeriodeCourante);
+        Assert.Equal(vm.PeriodeCourante, PeriodeHelper.FormaterPeriode(ModeVue.Semaine, vm.ActivitesSemaine[0].Date));
         Assert.All(vm.ActivitesSemaine, j => Assert.Empty(j.Activites));
 
         vm.DatePrecedenteCommand.Execute(null);
@@ -76,6 +81,11 @@ public class VuesTests
         await Environnement.AttendreAsync(() => !vm.EstEnChargement);
         Assert.Equal(PeriodeHelper.FormaterPeriode(ModeVue.Mois, Aujourdhui), vm.PeriodeCourante);
         Assert.Equal(DateTime.DaysInMonth(Aujourdhui.Year, Aujourdhui.Month), vm.ActivitesSemaine.Count);
+
+        var annonces = new List<string?>();
+        vm.PropertyChanged += (_, e) => annonces.Add(e.PropertyName);
+        vm.MessageErreur = "Lecture impossible";
+        Assert.Contains(nameof(vm.AUneErreur), annonces);
     }
 
     [Fact]
@@ -100,15 +110,15 @@ public class VuesTests
         using var context = await Environnement.NouvelleBaseAsync();
         var conducteur = await SemaineStockeeAsync(context);
 
+        // A type chosen while the first load runs is queried after it.
         var vm = new EvenementsViewModel(context, conducteur);
-        await Environnement.AttendreAsync(() => vm.NombreTotal == 3);
+        await vm.FiltrerEvenementsCommand.ExecuteAsync("Repos journalier < 9");
+        Assert.Equal("Repos journalier < 9", Assert.Single(vm.Evenements).TypeEvenement);
+        Assert.Equal(3, vm.NombreTotal);
         Assert.Equal(2, vm.NombreMoisCourant);
         Assert.Equal(2, vm.EvenementsRecents.Count);
 
-        vm.FiltrerEvenementsCommand.Execute("Repos journalier < 9");
-        Assert.Equal("Repos journalier < 9", Assert.Single(vm.Evenements).TypeEvenement);
-
-        vm.FiltrerEvenementsCommand.Execute("Tous");
-        await Environnement.AttendreAsync(() => vm.Evenements.Count == 3);
+        await vm.FiltrerEvenementsCommand.ExecuteAsync("Tous");
+        Assert.Equal(3, vm.Evenements.Count);
     }
 }

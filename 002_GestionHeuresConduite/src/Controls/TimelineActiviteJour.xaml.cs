@@ -17,6 +17,7 @@ namespace GestionHeuresConduite.Controls
         /// </summary>
         private readonly int _instanceId;
         private static int _instanceCounter = 0;
+        private bool _canvasSizeChangedAbonne;
         public static readonly DependencyProperty DateProperty =
             DependencyProperty.Register("Date", typeof(DateTime), typeof(TimelineActiviteJour),
                 new PropertyMetadata(DateTime.Today, OnDateChanged));
@@ -112,13 +113,15 @@ namespace GestionHeuresConduite.Controls
             InfractionsVisuelles = new ObservableCollection<InfractionVisuelle>();
 
             // Deferred to Loaded priority so the canvas has an ActualWidth before the first layout
-            // pass; the canvas SizeChanged handler is attached only after that.
+            // pass; the canvas SizeChanged handler is attached only after that, once.
             this.Loaded += (s, e) =>
             {
                 this.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     MettreAJourActivites();
 
+                    if (_canvasSizeChangedAbonne) return;
+                    _canvasSizeChangedAbonne = true;
                     TimelineCanvas.SizeChanged += (sender, args) =>
                     {
                         MettreAJourActivites();
@@ -175,10 +178,11 @@ namespace GestionHeuresConduite.Controls
                 double debutHeures = heureDebut.Hour + heureDebut.Minute / 60.0;
                 double finHeures = heureFin.Hour + heureFin.Minute / 60.0;
 
-                // An activity that crosses midnight, at either end, is skipped entirely, not
-                // clipped to this day.
-                if (heureDebut.Date != Date.Date) continue;
-                if (heureFin.Date != Date.Date) continue;
+                // An activity that crosses midnight, at either end, is clipped to this day; one
+                // that does not touch it is skipped.
+                if (heureDebut.Date > Date.Date || heureFin.Date < Date.Date) continue;
+                if (heureDebut.Date < Date.Date) debutHeures = 0;
+                if (heureFin.Date > Date.Date) finHeures = 24;
 
                 double posX = debutHeures * heureWidth;
                 double largeur = (finHeures - debutHeures) * heureWidth;

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using GestionHeuresConduite.Models;
 using Microsoft.EntityFrameworkCore;
@@ -13,6 +14,12 @@ namespace GestionHeuresConduite.Data
         public DbSet<DistanceQuotidienne> DistancesQuotidiennes { get; set; }
         public DbSet<Evenement> Evenements { get; set; }
         public DbSet<Vehicule> Vehicules { get; set; }
+
+        /// <summary>
+        /// One context is shared by the screens, and it takes one operation at a time: each
+        /// screen's load holds this lock while it queries.
+        /// </summary>
+        public SemaphoreSlim VerrouChargement { get; } = new SemaphoreSlim(1, 1);
 
         /// <summary>
         /// The database path is fixed under the user's local application data, so each Windows user

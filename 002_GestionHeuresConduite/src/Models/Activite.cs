@@ -44,14 +44,15 @@ namespace GestionHeuresConduite.Models
         }
 
         [NotMapped]
-        public int DureeMinutes => (int)(DateHeureFinLocale - DateHeureDebutLocale).TotalMinutes;
+        public int DureeMinutes => (int)(DateHeureFinUtc - DateHeureDebutUtc).TotalMinutes;
 
         [NotMapped]
         public string DureeFormatee
         {
             get
             {
-                var duree = DateHeureFinLocale - DateHeureDebutLocale;
+                // Measured on the UTC times, so a clock change inside the activity does not count.
+                var duree = DateHeureFinUtc - DateHeureDebutUtc;
                 return $"{(int)duree.TotalHours:D2}:{duree.Minutes:D2}";
             }
         }

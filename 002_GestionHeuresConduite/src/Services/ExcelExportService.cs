@@ -110,12 +110,12 @@ namespace GestionHeuresConduite.Services
             footerCell.Style.Font.Color.SetColor(System.Drawing.Color.Gray);
             footerCell.Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
 
-            // The file name includes the minute, so two exports with the same period and driver in
-            // the same minute resolve to the same path.
+            // The file name includes the minute, so a unique prefix keeps two exports with the same
+            // period and driver in the same minute apart.
             string nomFichier = GenererNomFichier(periode, conducteurNom);
             // Files are written to the user's temp folder and the full path is returned. The
             // caller is responsible for moving or opening the file.
-            var filePath = Path.Combine(Path.GetTempPath(), nomFichier);
+            var filePath = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid():N}_{nomFichier}");
             package.SaveAs(new FileInfo(filePath));
             return filePath;
         }

@@ -29,6 +29,7 @@ namespace GestionHeuresConduite.ViewModels
         private ModeVue _modeVueActuel = ModeVue.Semaine;
         private DateTime _dateSelectionnee = DateTime.Today;
         private string _periodeCourante = "";
+        private int _numeroChargement;
 
         public ObservableCollection<Activite> Activites
         {
@@ -221,6 +222,10 @@ namespace GestionHeuresConduite.ViewModels
             // Without a driver there is nothing to load, and the list is left as it is.
             if (_conducteur == null) return;
 
+            // Loads wait their turn on the shared context, so the last one asked for is applied
+            // last, and only it clears the loading flag.
+            var numero = ++_numeroChargement;
+            await _context.VerrouChargement.WaitAsync();
             try
             {
                 EstEnChargement = true;
@@ -254,7 +259,9 @@ namespace GestionHeuresConduite.ViewModels
             }
             finally
             {
-                EstEnChargement = false;
+                _context.VerrouChargement.Release();
+                if (numero == _numeroChargement)
+                    EstEnChargement = false;
             }
         }
 
@@ -296,9 +303,9 @@ namespace GestionHeuresConduite.ViewModels
                     // replacing.
                     var cheminTemp = await GestionHeuresConduite.Services.ExcelExportService.ExporterActivitesAsync(Activites.ToList(), textePeriode, nomConducteur);
                     
-                    // Copier directement vers destination
-                    File.Copy(cheminTemp, saveFileDialog.FileName, true);
-                    File.Delete(cheminTemp);
+                    // Copier directement vers destination ; le fichier temporaire part même si la copie échoue
+                    try { File.Copy(cheminTemp, saveFileDialog.FileName, true); }
+                    finally { File.Delete(cheminTemp); }
 
                     // Notification moderne personnalisée proposant d'ouvrir le fichier
                     var mainViewModel = ((System.Windows.Application.Current.MainWindow as FrameworkElement)?.DataContext as MainViewModel);

@@ -30,6 +30,7 @@ namespace GestionHeuresConduite.ViewModels
         private ModeVue _modeVueActuel = ModeVue.Semaine;
         private DateTime _dateSelectionnee = DateTime.Now.Date;
         private string _periodeCourante = "";
+        private int _numeroChargement;
 
         public StatistiquesConduite Statistiques
         {
@@ -191,6 +192,10 @@ namespace GestionHeuresConduite.ViewModels
             // case.
             if (_conducteur == null) return;
 
+            // Loads wait their turn on the shared context, so the last one asked for is applied
+            // last, and only it clears the loading flag.
+            var numero = ++_numeroChargement;
+            await _context.VerrouChargement.WaitAsync();
             try
             {
                 EstEnChargement = true;
@@ -326,7 +331,9 @@ namespace GestionHeuresConduite.ViewModels
             }
             finally
             {
-                EstEnChargement = false;
+                _context.VerrouChargement.Release();
+                if (numero == _numeroChargement)
+                    EstEnChargement = false;
             }
         }
 
@@ -341,8 +348,8 @@ namespace GestionHeuresConduite.ViewModels
         {
             try
             {
-                // The weekly export works from the rows currently displayed, whatever the view
-                // mode. A day or month view exports those rows under a Monday-to-Sunday label.
+                // The export works from the rows currently displayed, whatever the view mode, and
+                // its file name and label give the first and last of those days.
                 if (!ActivitesSemaine.Any())
                 {
                     (Application.Current.MainWindow?.DataContext as MainViewModel)?.AfficherNotification(
@@ -367,9 +374,9 @@ namespace GestionHeuresConduite.ViewModels
                     // Exporter dans un fichier temporaire
                     var cheminTemp = await ExcelExportService.ExporterResumeAsync(ActivitesSemaine.ToList(), texteResume, nomConducteur);
 
-                    // Copier dans l'emplacement choisi
-                    System.IO.File.Copy(cheminTemp, saveFileDialog.FileName, true);
-                    System.IO.File.Delete(cheminTemp);
+                    // Copier dans l'emplacement choisi ; le fichier temporaire part même si la copie échoue
+                    try { System.IO.File.Copy(cheminTemp, saveFileDialog.FileName, true); }
+                    finally { System.IO.File.Delete(cheminTemp); }
 
                     (Application.Current.MainWindow?.DataContext as MainViewModel)?.AfficherNotification(
                         "Export Résumé",
@@ -425,21 +432,21 @@ namespace GestionHeuresConduite.ViewModels
 
         private string GenererNomFichierResumeParDefaut()
         {
-            // The file name and the period text both use the week of the selected date, with the
-            // end on day 6, so both give inclusive Monday-to-Sunday bounds.
-            var debutSemaine = PeriodeHelper.ObtenirDebutSemaine(_dateSelectionnee);
-            var finSemaine = debutSemaine.AddDays(6);
+            // The file name and the period text both use the first and last day displayed, so a
+            // week gives inclusive Monday-to-Sunday bounds, and a day or a month its own.
+            var debutPeriode = ActivitesSemaine.First().Date;
+            var finPeriode = ActivitesSemaine.Last().Date;
             
             // Spaces become underscores. A null name falls back to "Conducteur".
             var nomConducteur = _conducteur?.NomComplet?.Replace(" ", "_") ?? "Conducteur";
-            return $"Talsanex_Resume_{nomConducteur}_{debutSemaine:yyyyMMdd}_{finSemaine:yyyyMMdd}.xlsx";
+            return $"Talsanex_Resume_{nomConducteur}_{debutPeriode:yyyyMMdd}_{finPeriode:yyyyMMdd}.xlsx";
         }
 
         private string GenererTextePeriode()
         {
-            var debutSemaine = PeriodeHelper.ObtenirDebutSemaine(_dateSelectionnee);
-            var finSemaine = debutSemaine.AddDays(6);
-            return $"{debutSemaine:dd/MM/yyyy} au {finSemaine:dd/MM/yyyy}";
+            var debutPeriode = ActivitesSemaine.First().Date;
+            var finPeriode = ActivitesSemaine.Last().Date;
+            return $"{debutPeriode:dd/MM/yyyy} au {finPeriode:dd/MM/yyyy}";
         }
     }
 }

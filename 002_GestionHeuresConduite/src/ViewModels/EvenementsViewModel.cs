@@ -56,6 +56,7 @@ namespace GestionHeuresConduite.ViewModels
             if (_conducteur == null)
                 return;
 
+            await _context.VerrouChargement.WaitAsync();
             try
             {
                 EstEnChargement = true;
@@ -92,12 +93,13 @@ namespace GestionHeuresConduite.ViewModels
             }
             finally
             {
+                _context.VerrouChargement.Release();
                 EstEnChargement = false;
             }
         }
 
         [RelayCommand]
-        private void FiltrerEvenements(string typeFiltre)
+        private async Task FiltrerEvenementsAsync(string typeFiltre)
         {
             if (_conducteur == null)
                 return;
@@ -108,19 +110,27 @@ namespace GestionHeuresConduite.ViewModels
 
             if (Filtre == "Tous")
             {
-                ChargerEvenementsAsync();
+                await ChargerEvenementsAsync();
                 return;
             }
 
-            // A filtered type is queried synchronously and only Evenements is replaced;
-            // EvenementsRecents, NombreTotal and NombreMoisCourant keep their values from the last
-            // full load.
-            var evenementsFiltres = _context.Evenements
-                .Where(e => e.ConducteurId == _conducteur.Id && e.TypeEvenement == Filtre)
-                .OrderByDescending(e => e.DateHeureDebutLocale)
-                .ToList();
+            // A filtered type is queried after any load still running on the shared context, and
+            // only Evenements is replaced; EvenementsRecents, NombreTotal and NombreMoisCourant
+            // keep their values from the last full load.
+            await _context.VerrouChargement.WaitAsync();
+            try
+            {
+                var evenementsFiltres = await _context.Evenements
+                    .Where(e => e.ConducteurId == _conducteur.Id && e.TypeEvenement == Filtre)
+                    .OrderByDescending(e => e.DateHeureDebutLocale)
+                    .ToListAsync();
 
-            Evenements = new ObservableCollection<Evenement>(evenementsFiltres);
+                Evenements = new ObservableCollection<Evenement>(evenementsFiltres);
+            }
+            finally
+            {
+                _context.VerrouChargement.Release();
+            }
         }
     }
 }

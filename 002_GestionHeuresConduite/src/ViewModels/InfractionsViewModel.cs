@@ -42,8 +42,9 @@ namespace GestionHeuresConduite.ViewModels
             {
                 SetProperty(ref _texteRecherche, value);
                 // Reassigning Filter makes the view re-evaluate every item, so each change of text
-                // or date refreshes the visible list.
+                // or date refreshes the visible list and its count.
                 InfractionsFiltrees.Filter = FiltrerInfractions;
+                OnPropertyChanged(nameof(NombreInfractionsFiltrees));
             }
         }
 
@@ -54,6 +55,7 @@ namespace GestionHeuresConduite.ViewModels
             {
                 SetProperty(ref _dateDebut, value);
                 InfractionsFiltrees.Filter = FiltrerInfractions;
+                OnPropertyChanged(nameof(NombreInfractionsFiltrees));
             }
         }
 
@@ -64,6 +66,7 @@ namespace GestionHeuresConduite.ViewModels
             {
                 SetProperty(ref _dateFin, value);
                 InfractionsFiltrees.Filter = FiltrerInfractions;
+                OnPropertyChanged(nameof(NombreInfractionsFiltrees));
             }
         }
 
@@ -86,8 +89,8 @@ namespace GestionHeuresConduite.ViewModels
             InfractionsFiltrees = CollectionViewSource.GetDefaultView(Infractions);
             InfractionsFiltrees.Filter = FiltrerInfractions;
 
-            // Both tasks run without being awaited; dates found later raise change notifications,
-            // but the filter is not reassigned, so the view is not refreshed from them.
+            // Both tasks run without being awaited and take turns on the shared context in this
+            // order, so the dates are found before the events are added and filtered on them.
             InitialiserDatesFiltreAsync();
             ChargerInfractionsAsync();
         }
@@ -97,6 +100,7 @@ namespace GestionHeuresConduite.ViewModels
             if (_conducteur == null)
                 return;
 
+            await _context.VerrouChargement.WaitAsync();
             try
             {
                 var premiereActivite = await _context.Activites
@@ -126,11 +130,16 @@ namespace GestionHeuresConduite.ViewModels
             {
                 // Garder les valeurs par défaut
             }
+            finally
+            {
+                _context.VerrouChargement.Release();
+            }
         }
 
         [RelayCommand]
         private async Task ChargerInfractionsAsync()
         {
+            await _context.VerrouChargement.WaitAsync();
             try
             {
                 EstEnChargement = true;
@@ -165,6 +174,7 @@ namespace GestionHeuresConduite.ViewModels
             }
             finally
             {
+                _context.VerrouChargement.Release();
                 EstEnChargement = false;
             }
         }

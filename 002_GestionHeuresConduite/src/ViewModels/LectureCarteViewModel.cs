@@ -18,6 +18,11 @@ namespace GestionHeuresConduite.ViewModels
         // Logs de la console persistants (static pour survivre à la navigation)
         private static ObservableCollection<ConsoleLog>? _logsConsolePersistants;
 
+        // The first is set once the screen is left (Arreter); the second from the disconnect
+        // command until the connect command, so polling does not reconnect in between.
+        private bool _detectionArretee;
+        private bool _deconnexionDemandee;
+
         #region Propriétés
 
         private ObservableCollection<string> _portsDisponibles = new ObservableCollection<string>();
@@ -138,13 +143,22 @@ namespace GestionHeuresConduite.ViewModels
         }
         
         /// <summary>
+        /// Quitte l'écran : la surveillance s'arrête et le service ne garde plus ce view model
+        /// </summary>
+        public void Arreter()
+        {
+            _detectionArretee = true;
+            _lecteurCarteService.ProgressionLecture -= OnProgressionLecture;
+        }
+
+        /// <summary>
         /// Démarre la surveillance automatique du lecteur et de la présence de carte
         /// </summary>
         private async Task DemarrerDetectionAutomatique()
         {
-            // The loop has no exit condition and keeps polling for the lifetime of the process. An
-            // exception waits 5 seconds instead of 2 before the next try.
-            while (true)
+            // The loop polls until the screen is left (Arreter). An exception waits 5 seconds
+            // instead of 2 before the next try.
+            while (!_detectionArretee)
             {
                 try
                 {
@@ -176,10 +190,11 @@ namespace GestionHeuresConduite.ViewModels
                 }
                 
                 // 2. Si pas connecté, essayer de se connecter automatiquement
-                if (!EstConnecte && !string.IsNullOrEmpty(PortSelectionne))
+                if (!EstConnecte && !_deconnexionDemandee && !string.IsNullOrEmpty(PortSelectionne))
                 {
                     // Connects automatically to the selected port on the first poll where it is
-                    // disconnected. A failed attempt is retried on every later poll.
+                    // disconnected, unless the user disconnected. A failed attempt is retried on
+                    // every later poll.
                     EstConnecte = await _lecteurCarteService.ConnecterAsync(PortSelectionne);
                 }
                 
@@ -241,6 +256,7 @@ namespace GestionHeuresConduite.ViewModels
             {
                 EstEnChargement = true;
                 EffacerErreur();
+                _deconnexionDemandee = false;
 
                 // Utilise le service pour la connexion
                 EstConnecte = await _lecteurCarteService.ConnecterAsync(PortSelectionne);
@@ -269,6 +285,7 @@ namespace GestionHeuresConduite.ViewModels
                 // Utilise le service pour la déconnexion
                 await _lecteurCarteService.DeconnecterAsync();
                 EstConnecte = false;
+                _deconnexionDemandee = true;
             }
             catch (Exception ex)
             {
@@ -438,8 +455,9 @@ namespace GestionHeuresConduite.ViewModels
                 // cleared.
                 EstEnChargement = false;
                 
-                // Se réabonner aux événements de progression
-                _lecteurCarteService.ProgressionLecture += OnProgressionLecture;
+                // Se réabonner aux événements de progression, sauf si l'écran a été quitté
+                if (!_detectionArretee)
+                    _lecteurCarteService.ProgressionLecture += OnProgressionLecture;
             }
         }
 

@@ -31,6 +31,9 @@ namespace GestionHeuresConduite.ViewModels
             get => _viewModelActuel;
             set
             {
+                // The card reading screen that is left stops its polling and lets go of the service.
+                if (_viewModelActuel is LectureCarteViewModel ecranQuitte && ecranQuitte != value)
+                    ecranQuitte.Arreter();
                 SetProperty(ref _viewModelActuel, value);
                 // A handler is attached every time a LectureCarteViewModel is assigned and is
                 // never detached; when ImportTermine turns true the driver is reloaded and the
@@ -528,6 +531,11 @@ namespace GestionHeuresConduite.ViewModels
                         _context.Conducteurs.Add(conducteur);
                         await _context.SaveChangesAsync();
                         ConducteurActuel = conducteur;
+                    }
+                    else
+                    {
+                        // Without the card's driver, nothing is imported under the one shown.
+                        return;
                     }
                 }
                 else

@@ -134,13 +134,12 @@ namespace GestionHeuresConduite.ViewModels
                 return;
             }
 
+            var fichiersJoints = new List<(string nom, string chemin)>();
             try
             {
                 EstEnvoi = true;
                 ProgressionEnvoi = 0;
                 MessageProgression = "Préparation du ticket...";
-
-                var fichiersJoints = new List<(string nom, string chemin)>();
 
                 // 1. Export des logs si demandé
                 if (InclureLogs)
@@ -201,12 +200,6 @@ namespace GestionHeuresConduite.ViewModels
                 MessageSupport = "";
                 InclureLogs = true;
                 InclureBaseDonnees = false;
-
-                // Nettoyer les fichiers temporaires
-                foreach (var (_, chemin) in fichiersJoints)
-                {
-                    try { File.Delete(chemin); } catch { }
-                }
             }
             catch (Exception ex)
             {
@@ -217,6 +210,12 @@ namespace GestionHeuresConduite.ViewModels
             finally
             {
                 EstEnvoi = false;
+
+                // Nettoyer les fichiers temporaires, que l'envoi ait réussi ou non
+                foreach (var (_, chemin) in fichiersJoints)
+                {
+                    try { File.Delete(chemin); } catch { }
+                }
             }
         }
 

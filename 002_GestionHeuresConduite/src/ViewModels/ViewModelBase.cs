@@ -22,13 +22,14 @@ public abstract class ViewModelBase : ObservableObject
         get => _messageErreur;
         set
         {
-            SetProperty(ref _messageErreur, value);
+            if (SetProperty(ref _messageErreur, value))
+                OnPropertyChanged(nameof(AUneErreur));
         }
     }
 
     /// <summary>
-    /// This value is computed from MessageErreur. Both null and an empty string mean there is no
-    /// error.
+    /// This value is computed from MessageErreur, and announced with it. Both null and an empty
+    /// string mean there is no error.
     /// </summary>
     public bool AUneErreur => !string.IsNullOrEmpty(MessageErreur);
 
