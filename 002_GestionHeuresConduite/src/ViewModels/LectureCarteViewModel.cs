@@ -542,6 +542,9 @@ namespace GestionHeuresConduite.ViewModels
                 conducteurId = conducteurExistant.Id;
             }
 
+            // Deletions and inserts of activities and events commit together, or not at all.
+            using var transaction = await _context.Database.BeginTransactionAsync();
+
             // Supprimer les activités existantes pour ce conducteur et cette période
             if (activites.Any())
             {
@@ -554,7 +557,7 @@ namespace GestionHeuresConduite.ViewModels
                 // Only stored activities lying fully inside the window are removed; one that
                 // starts before dateMin or ends after dateMax is kept. ExecuteDeleteAsync runs at
                 // once in its own statement, outside the change tracker and the later
-                // SaveChangesAsync. A failure after this point leaves the deletion in place.
+                // SaveChangesAsync, but inside the transaction: a later failure undoes it.
                 var nbSup = await _context.Activites
                     .Where(a => a.ConducteurId == conducteurId && 
                                a.DateHeureDebutLocale >= dateMin && 
@@ -638,9 +641,9 @@ namespace GestionHeuresConduite.ViewModels
                 _context.Evenements.Add(nouvelEvenement);
             }
 
-            // Events are saved separately from activities, so activities can already be stored
-            // when this save fails.
+            // Events are saved separately from activities, in the same transaction.
             await _context.SaveChangesAsync();
+            await transaction.CommitAsync();
         }
 
         /// <summary>
