@@ -268,8 +268,9 @@ namespace TalsanexUpdater
                     {
                         if (File.Exists(destinationFile))
                         {
-                            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(sauvegardeDir, relativePath))!);
-                            File.Copy(destinationFile, Path.Combine(sauvegardeDir, relativePath), true);
+                            string sauvegarde = Path.Combine(sauvegardeDir, relativePath);
+                            Directory.CreateDirectory(Path.GetDirectoryName(sauvegarde)!);
+                            File.Copy(destinationFile, sauvegarde, true);
                         }
                         File.Copy(sourceFile, destinationFile, true);
                         fichiersCopies.Add(relativePath);
@@ -305,10 +306,11 @@ namespace TalsanexUpdater
                 foreach (var relatif in fichiersCopies)
                 {
                     string ancien = Path.Combine(sauvegardeDir, relatif);
+                    string remplace = Path.Combine(appDirectory, relatif);
                     if (File.Exists(ancien))
-                        File.Copy(ancien, Path.Combine(appDirectory, relatif), true);
+                        File.Copy(ancien, remplace, true);
                     else
-                        File.Delete(Path.Combine(appDirectory, relatif));
+                        File.Delete(remplace);
                 }
                 Info($"  → {fichiersCopies.Count} fichier(s) remis dans leur version précédente");
                 throw;
