@@ -88,34 +88,34 @@ namespace GestionHeuresConduite.Services
                     // Each byte is decoded as two BCD digits. The first two bytes give the year,
                     // the third the month and the fourth the day. For example, 19 85 06 23 gives
                     // 1985-06-23.
-                    int jourN = ((donnees[bcdOffset] & 0xF0) >> 4) * 10 + (donnees[bcdOffset] & 0x0F);
-                    int moisN = ((donnees[bcdOffset + 1] & 0xF0) >> 4) * 10 + (donnees[bcdOffset + 1] & 0x0F);
-                    int anneeN = ((donnees[bcdOffset + 2] & 0xF0) >> 4) * 10 + (donnees[bcdOffset + 2] & 0x0F);
-                    int jourNsuite = ((donnees[bcdOffset + 3] & 0xF0) >> 4) * 10 + (donnees[bcdOffset + 3] & 0x0F);
+                    int siecleN = ((donnees[bcdOffset] & 0xF0) >> 4) * 10 + (donnees[bcdOffset] & 0x0F);
+                    int anneeDansSiecleN = ((donnees[bcdOffset + 1] & 0xF0) >> 4) * 10 + (donnees[bcdOffset + 1] & 0x0F);
+                    int moisN = ((donnees[bcdOffset + 2] & 0xF0) >> 4) * 10 + (donnees[bcdOffset + 2] & 0x0F);
+                    int jourN = ((donnees[bcdOffset + 3] & 0xF0) >> 4) * 10 + (donnees[bcdOffset + 3] & 0x0F);
 
-                    int yearN = jourN * 100 + moisN;
+                    int anneeN = siecleN * 100 + anneeDansSiecleN;
                     
                     // The date is set only when the year is 1900-2100, the month is 1-12 and the
                     // day is 1-31. An impossible day such as 31 in a 30-day month throws, and the
                     // whole identification then returns null.
-                    if (yearN >= 1900 && yearN <= 2100 && anneeN >= 1 && anneeN <= 12 && jourNsuite >= 1 && jourNsuite <= 31)
+                    if (anneeN >= 1900 && anneeN <= 2100 && moisN >= 1 && moisN <= 12 && jourN >= 1 && jourN <= 31)
                     {
-                        conducteur.DateNaissance = new DateTime(yearN, anneeN, jourNsuite);
+                        conducteur.DateNaissance = new DateTime(anneeN, moisN, jourN);
                     }
                 }
                 else if (donnees.Length >= 143)
                 {
                     // Fallback: bytes 137-140
-                    int jourN = ((donnees[137] & 0xF0) >> 4) * 10 + (donnees[137] & 0x0F);
-                    int moisN = ((donnees[138] & 0xF0) >> 4) * 10 + (donnees[138] & 0x0F);
-                    int anneeN = ((donnees[139] & 0xF0) >> 4) * 10 + (donnees[139] & 0x0F);
-                    int jourNsuite = ((donnees[140] & 0xF0) >> 4) * 10 + (donnees[140] & 0x0F);
+                    int siecleN = ((donnees[137] & 0xF0) >> 4) * 10 + (donnees[137] & 0x0F);
+                    int anneeDansSiecleN = ((donnees[138] & 0xF0) >> 4) * 10 + (donnees[138] & 0x0F);
+                    int moisN = ((donnees[139] & 0xF0) >> 4) * 10 + (donnees[139] & 0x0F);
+                    int jourN = ((donnees[140] & 0xF0) >> 4) * 10 + (donnees[140] & 0x0F);
 
-                    int yearN = jourN * 100 + moisN;
+                    int anneeN = siecleN * 100 + anneeDansSiecleN;
                     
-                    if (yearN >= 1900 && yearN <= 2100 && anneeN >= 1 && anneeN <= 12 && jourNsuite >= 1 && jourNsuite <= 31)
+                    if (anneeN >= 1900 && anneeN <= 2100 && moisN >= 1 && moisN <= 12 && jourN >= 1 && jourN <= 31)
                     {
-                        conducteur.DateNaissance = new DateTime(yearN, anneeN, jourNsuite);
+                        conducteur.DateNaissance = new DateTime(anneeN, moisN, jourN);
                     }
                 }
 
@@ -171,12 +171,12 @@ namespace GestionHeuresConduite.Services
                 index += 2;
 
                 // Pointeur vers l'enregistrement le plus récent (2 bytes)
-                ushort nbOfRecords = (ushort)((donnees[index] << 8) | donnees[index + 1]);
+                ushort newestPointer = (ushort)((donnees[index] << 8) | donnees[index + 1]);
                 index += 2;
 
                 // The walk starts at the pointer, counted from the start of the data area (byte
                 // 4), and moves backwards through the records.
-                int offset = index + nbOfRecords;
+                int offset = index + newestPointer;
 
                 int iteration = 0;
                 int maxIterations = 500;
@@ -307,7 +307,7 @@ namespace GestionHeuresConduite.Services
             {
                 // EF_DriverActivityData: buffer circulaire
                 // Copier correctement les données circulaires AVANT le parsing
-                int tailleCancellee = donnees.Length - offset;
+                int tailleBufferCirculaire = donnees.Length - offset;
                 byte[] donneesCirculaires;
                 
                 // When the newest pointer is below the oldest, the data wraps around the end of
@@ -322,7 +322,7 @@ namespace GestionHeuresConduite.Services
                     // newestPointer = fin des données (avant l'index empty)
                     
                     // Partie 1: Du pointeur ancien à la fin du buffer
-                    int fin = tailleCancellee - oldestPointer;
+                    int fin = tailleBufferCirculaire - oldestPointer;
                     byte[] partie1 = new byte[fin];
                     Array.Copy(donnees, offset + oldestPointer, partie1, 0, fin);
                     
@@ -339,9 +339,9 @@ namespace GestionHeuresConduite.Services
                 else
                 {
                     // Pas de chevauchement, copie directe
-                    int tailleVersion = tailleCancellee - oldestPointer;
-                    donneesCirculaires = new byte[tailleVersion];
-                    Array.Copy(donnees, offset + oldestPointer, donneesCirculaires, 0, tailleVersion);
+                    int tailleDepuisPlusAncien = tailleBufferCirculaire - oldestPointer;
+                    donneesCirculaires = new byte[tailleDepuisPlusAncien];
+                    Array.Copy(donnees, offset + oldestPointer, donneesCirculaires, 0, tailleDepuisPlusAncien);
                 }
                 
                 int parseOffset = 0;
@@ -925,12 +925,12 @@ namespace GestionHeuresConduite.Services
                 var activitesTriees = activites.OrderBy(a => a.DateHeureDebut).ToList();
 
                 // Détecter les infractions repos 30 min pour 6 h de travail (R243-19 / R243-22)
-                var infractions30_35_27 = DetectorReposInsuffisants30min(activitesTriees, conducteurId);
-                infractions.AddRange(infractions30_35_27);
+                var reposInsuffisants30min = DetectorReposInsuffisants30min(activitesTriees, conducteurId);
+                infractions.AddRange(reposInsuffisants30min);
 
                 // Détecter les infractions repos 45 min pour 9 h de travail (R243-19)
-                var infractions45_35_27 = DetectorReposInsuffisants45min(activitesTriees, conducteurId);
-                infractions.AddRange(infractions45_35_27);
+                var reposInsuffisants45min = DetectorReposInsuffisants45min(activitesTriees, conducteurId);
+                infractions.AddRange(reposInsuffisants45min);
 
                 // Autres infractions existantes
                 var conduiteContinue = DetectorConduiteContinue(activitesTriees, conducteurId);
@@ -1067,19 +1067,19 @@ namespace GestionHeuresConduite.Services
             }
             
             // Analyser chaque période
-            foreach (var (debut, fin, activsDelaPeriode) in periodesGlobales)
+            foreach (var (debut, fin, activitesDeLaPeriode) in periodesGlobales)
             {
                 // ÉTAPE 0: Fusionner les repos successifs séparés de <= 1min
                 var activitesNettoyees = new List<Activite>();
                 
-                for (int idx = 0; idx < activsDelaPeriode.Count; idx++)
+                for (int idx = 0; idx < activitesDeLaPeriode.Count; idx++)
                 {
-                    var act = activsDelaPeriode[idx];
+                    var act = activitesDeLaPeriode[idx];
                     
                     // Si c'est un repos et le suivant aussi est un repos
-                    if (act.TypeActivite == TypeActivite.Repos && idx + 1 < activsDelaPeriode.Count)
+                    if (act.TypeActivite == TypeActivite.Repos && idx + 1 < activitesDeLaPeriode.Count)
                     {
-                        var suivant = activsDelaPeriode[idx + 1];
+                        var suivant = activitesDeLaPeriode[idx + 1];
                         if (suivant.TypeActivite == TypeActivite.Repos)
                         {
                             // Vérifier si le gap est minime (<= 1 min)
@@ -1091,12 +1091,12 @@ namespace GestionHeuresConduite.Services
                             if (gap <= 1)
                             {
                                 var dureeProlongee = act.DateHeureFin;
-                                while (idx + 1 < activsDelaPeriode.Count 
-                                    && activsDelaPeriode[idx + 1].TypeActivite == TypeActivite.Repos
-                                    && (activsDelaPeriode[idx + 1].DateHeureDebut - dureeProlongee).TotalMinutes <= 1)
+                                while (idx + 1 < activitesDeLaPeriode.Count 
+                                    && activitesDeLaPeriode[idx + 1].TypeActivite == TypeActivite.Repos
+                                    && (activitesDeLaPeriode[idx + 1].DateHeureDebut - dureeProlongee).TotalMinutes <= 1)
                                 {
                                     idx++;
-                                    dureeProlongee = activsDelaPeriode[idx].DateHeureFin;
+                                    dureeProlongee = activitesDeLaPeriode[idx].DateHeureFin;
                                 }
                                 
                                 // Créer un repos fusionné pour l'analyse
@@ -1116,13 +1116,11 @@ namespace GestionHeuresConduite.Services
                     activitesNettoyees.Add(act);
                 }
                 
-                var activsdelaPeriode = activitesNettoyees;
-                
                 double minutesTravailConsecutif = 0;
                 double minutesReposCumule30 = 0;
                 DateTime? debutTravailConsecutif = null;
                 
-                foreach (var act in activsdelaPeriode)
+                foreach (var act in activitesNettoyees)
                 {
                     // Accumuler le travail
                     if (act.TypeActivite == TypeActivite.Conduite || act.TypeActivite == TypeActivite.AutreTravail)
@@ -1159,10 +1157,10 @@ namespace GestionHeuresConduite.Services
                         // Infraction detectee!
                         
                         // Calculer l'instant où les 6h de travail sont atteintes
-                        TimeSpan deeAccumule = TimeSpan.Zero;
+                        TimeSpan dureeAccumulee = TimeSpan.Zero;
                         DateTime? dateMax = null;
                         
-                        foreach (var actCheck in activsdelaPeriode)
+                        foreach (var actCheck in activitesNettoyees)
                         {
                             // This rescan starts from the first work activity of the block. It
                             // uses the merged list, in which rests separated by 1 minute or less
@@ -1171,12 +1169,12 @@ namespace GestionHeuresConduite.Services
                             {
                                 if (actCheck.TypeActivite == TypeActivite.Conduite || actCheck.TypeActivite == TypeActivite.AutreTravail)
                                 {
-                                    deeAccumule += actCheck.DateHeureFin - actCheck.DateHeureDebut;
+                                    dureeAccumulee += actCheck.DateHeureFin - actCheck.DateHeureDebut;
                                     
-                                    if (deeAccumule.TotalMinutes >= 360) // 6h dépassé
+                                    if (dureeAccumulee.TotalMinutes >= 360) // 6h dépassé
                                     {
                                         // Calculer combien on dépasse et exclure la durée en trop
-                                        double minutesExcess = (deeAccumule.TotalMinutes - 360);
+                                        double minutesExcess = (dureeAccumulee.TotalMinutes - 360);
                                         dateMax = actCheck.DateHeureFin.AddMinutes(-minutesExcess); // Soustraire l'excès pour avoir 360 min exactement
                                         break;
                                     }
@@ -1255,19 +1253,19 @@ namespace GestionHeuresConduite.Services
             }
             
             // Analyser chaque période pour les infractions R243-19
-            foreach (var (debut, fin, activsDelaPeriode) in periodesGlobales)
+            foreach (var (debut, fin, activitesDeLaPeriode) in periodesGlobales)
             {
                 // ÉTAPE 0: Fusionner les repos successifs séparés de <= 1min
                 var activitesNettoyees = new List<Activite>();
                 
-                for (int idx = 0; idx < activsDelaPeriode.Count; idx++)
+                for (int idx = 0; idx < activitesDeLaPeriode.Count; idx++)
                 {
-                    var act = activsDelaPeriode[idx];
+                    var act = activitesDeLaPeriode[idx];
                     
                     // Si c'est un repos et le suivant aussi est un repos
-                    if (act.TypeActivite == TypeActivite.Repos && idx + 1 < activsDelaPeriode.Count)
+                    if (act.TypeActivite == TypeActivite.Repos && idx + 1 < activitesDeLaPeriode.Count)
                     {
-                        var suivant = activsDelaPeriode[idx + 1];
+                        var suivant = activitesDeLaPeriode[idx + 1];
                         if (suivant.TypeActivite == TypeActivite.Repos)
                         {
                             // Vérifier si le gap est minime (<= 1 min)
@@ -1275,12 +1273,12 @@ namespace GestionHeuresConduite.Services
                             if (gap <= 1)
                             {
                                 var dureeProlongee = act.DateHeureFin;
-                                while (idx + 1 < activsDelaPeriode.Count 
-                                    && activsDelaPeriode[idx + 1].TypeActivite == TypeActivite.Repos
-                                    && (activsDelaPeriode[idx + 1].DateHeureDebut - dureeProlongee).TotalMinutes <= 1)
+                                while (idx + 1 < activitesDeLaPeriode.Count 
+                                    && activitesDeLaPeriode[idx + 1].TypeActivite == TypeActivite.Repos
+                                    && (activitesDeLaPeriode[idx + 1].DateHeureDebut - dureeProlongee).TotalMinutes <= 1)
                                 {
                                     idx++;
-                                    dureeProlongee = activsDelaPeriode[idx].DateHeureFin;
+                                    dureeProlongee = activitesDeLaPeriode[idx].DateHeureFin;
                                 }
                                 
                                 // Créer un repos fusionné pour l'analyse
@@ -1300,13 +1298,11 @@ namespace GestionHeuresConduite.Services
                     activitesNettoyees.Add(act);
                 }
                 
-                var activsdelaPeriode = activitesNettoyees;
-                
                 double minutesTravailConsecutif = 0;
                 double minutesReposCumule45 = 0;
                 DateTime? debutTravailConsecutif = null;
                 
-                foreach (var act in activsdelaPeriode)
+                foreach (var act in activitesNettoyees)
                 {
                     // Accumuler le travail
                     if (act.TypeActivite == TypeActivite.Conduite || act.TypeActivite == TypeActivite.AutreTravail)
@@ -1342,24 +1338,24 @@ namespace GestionHeuresConduite.Services
                         // Infraction detectee!
                         
                         // Calculer l'instant où les 9h de travail sont atteintes
-                        TimeSpan deeAccumule = TimeSpan.Zero;
+                        TimeSpan dureeAccumulee = TimeSpan.Zero;
                         DateTime? dateMax = null;
                         
-                        foreach (var actCheck in activsdelaPeriode)
+                        foreach (var actCheck in activitesNettoyees)
                         {
                             if (actCheck.DateHeureDebut >= debutTravailConsecutif.Value)
                             {
                                 if (actCheck.TypeActivite == TypeActivite.Conduite || actCheck.TypeActivite == TypeActivite.AutreTravail)
                                 {
-                                    deeAccumule += actCheck.DateHeureFin - actCheck.DateHeureDebut;
+                                    dureeAccumulee += actCheck.DateHeureFin - actCheck.DateHeureDebut;
                                     
                                     // Same cut-off as the 6-hour rule, at 540 minutes. For
                                     // example, 500 min plus a 60 min activity makes 560, so the
                                     // end is that activity's end minus 20 minutes.
-                                    if (deeAccumule.TotalMinutes >= 540) // 9h dépassé
+                                    if (dureeAccumulee.TotalMinutes >= 540) // 9h dépassé
                                     {
                                         // Calculer combien on dépasse et exclure la durée en trop
-                                        double minutesExcess = (deeAccumule.TotalMinutes - 540);
+                                        double minutesExcess = (dureeAccumulee.TotalMinutes - 540);
                                         dateMax = actCheck.DateHeureFin.AddMinutes(-minutesExcess); // Soustraire l'excès pour avoir 540 min exactement
                                         break;
                                     }
