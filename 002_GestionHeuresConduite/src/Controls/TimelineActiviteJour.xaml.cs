@@ -244,13 +244,12 @@ namespace GestionHeuresConduite.Controls
                     // used in the tooltip.
                     double posX = finHeures * heureWidth;
 
-                    double canvasWidthActuel = TimelineCanvas.ActualWidth;
                     double iconeLargeur = 24;
                     // An icon that would overflow the right edge is pulled back to the width minus
                     // 54. At 720 px that is X=666.
-                    if (posX + iconeLargeur > canvasWidthActuel)
+                    if (posX + iconeLargeur > canvasWidth)
                     {
-                        posX = canvasWidthActuel - iconeLargeur - 30;
+                        posX = canvasWidth - iconeLargeur - 30;
                     }
 
                     // Grouping is keyed on X rounded to 0.1 px, so near-equal ends stack. Each

@@ -66,7 +66,7 @@ namespace GestionHeuresConduite.Models
                 }
                 else if (duree.TotalHours >= 1)
                 {
-                    return $"{(int)duree.Hours}h {duree.Minutes:D2}m";
+                    return $"{duree.Hours}h {duree.Minutes:D2}m";
                 }
                 else
                 {

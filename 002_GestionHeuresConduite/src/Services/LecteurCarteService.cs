@@ -548,7 +548,7 @@ namespace GestionHeuresConduite.Services
                     _donneesActivitesCache = donneesArray;
                     
                     // Date de délivrance comme fallback pour la date réelle
-                    System.Nullable<DateTime> dateDelivranceCarte = _conducteurActuel?.DateDelivranceCarte;
+                    DateTime? dateDelivranceCarte = _conducteurActuel?.DateDelivranceCarte;
                     
                     // The driver id is always passed as 1 here. If the parser finds no activities,
                     // the method falls through and returns an empty list without a final progress
@@ -751,10 +751,8 @@ namespace GestionHeuresConduite.Services
                         }
                         
                         // ✅ Passer aussi les activités au parseur
-                        var donneesActivitesPourEvenements = _donneesActivitesCache;
-                        
                         // The current driver's Id is used when a driver is known, otherwise 1.
-                        var evenements = TachygrapheParser.ParserEvenements(donneesArray, _conducteurActuel?.Id ?? 1, donneesActivitesPourEvenements);
+                        var evenements = TachygrapheParser.ParserEvenements(donneesArray, _conducteurActuel?.Id ?? 1, _donneesActivitesCache);
                         
                         RapporterProgression(100, $"{evenements.Count} événements lus");
                         

@@ -40,7 +40,6 @@ namespace GestionHeuresConduite.Services
                     return null;
 
                 var conducteur = new Conducteur();
-                int index = 0;
 
                 // Structure Tachograph Identification:
                 // cardHolderCardIdentification:
@@ -52,13 +51,11 @@ namespace GestionHeuresConduite.Services
                 //   cardExpiryDate (4 bytes)
 
                 // Byte 0: cardIssuingMemberState (ne pas utiliser comme pays conducteur!)
-                byte cardIssuingMemberStateByte = donnees[index++];
                 
                 // NumeroCarteConduite (cardNumber - 16 bytes, bytes 1-16)
                 conducteur.NumeroCarteConduite = Encoding.ASCII.GetString(donnees, 1, 16).Trim();
 
                 // cardIssuingAuthorityName (36 bytes starting at offset 17)
-                string autoriteEmission = Encoding.Latin1.GetString(donnees, 17, 36).Trim();
 
                 // Dates de la carte
                 // cardIssueDate (4 bytes) at offset 53
@@ -69,15 +66,12 @@ namespace GestionHeuresConduite.Services
                 conducteur.DateExpirationCarte = LireTimeReal(donnees, 61);
                 
                 // Octets 64-65 (non utilisés)
-                byte cardIssuingMemberState = donnees[64];
-                byte cardHolderPreferredLanguage = donnees[65];
 
                 // Lire NOM (cardHolderSurname) at offset 66 (36 bytes)
                 string nom = Encoding.ASCII.GetString(donnees, 66, 36);
                 conducteur.Nom = NettoyerChaine(nom);
 
                 // cardHolderFirstNames at offset 102 (36 bytes)
-                byte cardHolderFirstNames = donnees[101];
                 string prenom = Encoding.ASCII.GetString(donnees, 102, 36);
                 conducteur.Prenom = NettoyerChaine(prenom);
 
@@ -166,8 +160,6 @@ namespace GestionHeuresConduite.Services
                 int index = 0;
 
                 // 2 premiers bytes (non utilisés)
-                byte nbRecords_high = donnees[index];
-                byte nbRecords_low = donnees[index + 1];
                 index += 2;
 
                 // Pointeur vers l'enregistrement le plus récent (2 bytes)
@@ -588,7 +580,7 @@ namespace GestionHeuresConduite.Services
                 // La premiere activite commence au debut de la journee (baseDate)
                 DateTime heureFin = minutesDepuis_minuit == 0 
                     ? baseDate.AddDays(1)  // 0 = 24:00 fin du jour
-                    : baseDate.AddMinutes((double)minutesDepuis_minuit);
+                    : baseDate.AddMinutes(minutesDepuis_minuit);
                 
                 // Convertir en heure locale (Romance Standard Time)
                 DateTime heureFinLocale = TimeZoneInfo.ConvertTimeFromUtc(heureFin, timeZoneRomance);
@@ -691,9 +683,7 @@ namespace GestionHeuresConduite.Services
                 if (activite.TypeActivite == TypeActivite.Repos && (activite.DateHeureFinLocale - activite.DateHeureDebutLocale).TotalHours > 9)
                     continue;
 
-                var timeZoneRomance = TimeZoneInfo.FindSystemTimeZoneById("Romance Standard Time");
                 var debutActiviteUtc = activite.DateHeureDebutUtc;
-                var finActiviteUtc = activite.DateHeureFinUtc;
 
                 // The first vehicle in list order whose use window contains the activity start
                 // wins, even when windows overlap. Only the start is compared, so an activity may
@@ -733,10 +723,6 @@ namespace GestionHeuresConduite.Services
             {
                 if (donnees == null || donnees.Length < 2)
                     return vehicules;
-
-                // Vehicle Unit Pointer (2 bytes, big endian)
-                _ = donnees[0];
-                _ = donnees[1];
 
                 // Un enregistrement occupe 31 bytes
                 int nbRecords = (donnees.Length - 2) / 31; // Environ
@@ -794,11 +780,9 @@ namespace GestionHeuresConduite.Services
                         vehicule.DateDerniereUtilisation = DateTime.MinValue;
 
                     // vehicleRegistrationNation (1 byte)
-                    _ = donnees[index];
                     index++;
                     
                     // reserv (1 byte)
-                    _ = donnees[index];
                     index++;
                     
                     // vehicleRegistrationNumber (13 bytes)
@@ -847,13 +831,9 @@ namespace GestionHeuresConduite.Services
                 if (donnees == null || donnees.Length < 2)
                     return evenements;
 
-                _ = donnees.Where(b => b != 0x00 && b != 0x20).Take(50).ToArray();
-
                 // The first two bytes give the record count, big-endian. Reading stops early when
                 // fewer than 24 bytes remain.
                 int nbRecords = (donnees[0] << 8) | donnees[1];
-                _ = donnees[1];
-                _ = donnees[0];
 
                 int index = 2;
                 for (int i = 0; i < nbRecords && index + 24 <= donnees.Length; i++)
@@ -1953,7 +1933,7 @@ namespace GestionHeuresConduite.Services
             DateTime unixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             // The four bytes are read as big-endian seconds since 1970-01-01 UTC. For example, 00
             // 00 0E 10 is 3600 seconds, which gives 1970-01-01 01:00 UTC.
-            DateTime utcDateTime = unixEpoch.AddSeconds((double)secondsFrom1970);
+            DateTime utcDateTime = unixEpoch.AddSeconds(secondsFrom1970);
             // IMPORTANT: Retourner UNIQUEMENT la date SANS l'heure!
             // La DATE identifie le jour, et les heures se lisent dans activityChangeInfo.
             return utcDateTime.Date;
@@ -1978,7 +1958,7 @@ namespace GestionHeuresConduite.Services
             DateTime unixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             // Unlike LireTimeReal, the time of day is kept. Callers compare activity starts
             // against it.
-            return unixEpoch.AddSeconds((double)secondsFrom1970);
+            return unixEpoch.AddSeconds(secondsFrom1970);
         }
 
         private static List<Activite> SupprimerChevauchements(List<Activite> activites)

@@ -279,7 +279,7 @@ namespace GestionHeuresConduite.ViewModels
                 {
                     // If the main window has no MainViewModel as its DataContext, the notice is
                     // silently skipped.
-                    var mainViewModelInfo = ((System.Windows.Application.Current.MainWindow as FrameworkElement)?.DataContext as MainViewModel);
+                    var mainViewModelInfo = System.Windows.Application.Current.MainWindow?.DataContext as MainViewModel;
                     mainViewModelInfo?.AfficherNotification("Export Excel",
                         "Aucune activité à exporter.", "info", false);
                     return;
@@ -308,7 +308,7 @@ namespace GestionHeuresConduite.ViewModels
                     finally { File.Delete(cheminTemp); }
 
                     // Notification moderne personnalisée proposant d'ouvrir le fichier
-                    var mainViewModel = ((System.Windows.Application.Current.MainWindow as FrameworkElement)?.DataContext as MainViewModel);
+                    var mainViewModel = System.Windows.Application.Current.MainWindow?.DataContext as MainViewModel;
                     // The "Oui" action opens the file with its associated program through the
                     // shell. "Non" does nothing.
                     mainViewModel?.AfficherNotification("Export Excel",
@@ -326,7 +326,7 @@ namespace GestionHeuresConduite.ViewModels
             }
             catch (Exception ex)
             {
-                var mainViewModel = ((System.Windows.Application.Current.MainWindow as FrameworkElement)?.DataContext as MainViewModel);
+                var mainViewModel = System.Windows.Application.Current.MainWindow?.DataContext as MainViewModel;
                 mainViewModel?.AfficherNotification("Erreur Export",
                     $"Erreur lors de l'export Excel :\n\n{ex.Message}",
                     "error", false);
@@ -340,13 +340,13 @@ namespace GestionHeuresConduite.ViewModels
             {
                 if (!Activites.Any())
                 {
-                    var mainViewModelInfo = ((System.Windows.Application.Current.MainWindow as FrameworkElement)?.DataContext as MainViewModel);
+                    var mainViewModelInfo = System.Windows.Application.Current.MainWindow?.DataContext as MainViewModel;
                     mainViewModelInfo?.AfficherNotification("Export PDF",
                         "Aucune activité à exporter.", "info", false);
                     return;
                 }
 
-                var mainViewModel = ((System.Windows.Application.Current.MainWindow as FrameworkElement)?.DataContext as MainViewModel);
+                var mainViewModel = System.Windows.Application.Current.MainWindow?.DataContext as MainViewModel;
                 mainViewModel?.AfficherNotification("Export PDF",
                     "Export PDF non encore implémenté.\n\nCette fonctionnalité sera disponible dans une prochaine mise à jour.",
                     "info", false);
@@ -354,7 +354,7 @@ namespace GestionHeuresConduite.ViewModels
             }
             catch (Exception ex)
             {
-                var mainViewModel = ((System.Windows.Application.Current.MainWindow as FrameworkElement)?.DataContext as MainViewModel);
+                var mainViewModel = System.Windows.Application.Current.MainWindow?.DataContext as MainViewModel;
                 mainViewModel?.AfficherNotification("Erreur Export",
                     $"Erreur lors de l'export PDF :\n\n{ex.Message}",
                     "error", false);

@@ -216,7 +216,7 @@ namespace GestionHeuresConduite.ViewModels
                         var debutSemaine = _dateSelectionnee.AddDays(-(int)_dateSelectionnee.DayOfWeek + 1);
                         // Sunday has DayOfWeek 0, so the formula above would give the following
                         // Monday; going back 6 days keeps Sunday as the last day of its week.
-                        if ((int)_dateSelectionnee.DayOfWeek == 0) debutSemaine = _dateSelectionnee.AddDays(-6);
+                        if (_dateSelectionnee.DayOfWeek == DayOfWeek.Sunday) debutSemaine = _dateSelectionnee.AddDays(-6);
                         // The selected date is already truncated to midnight by its initialiser,
                         // so the period bounds stay at midnight too, which the day-by-day
                         // comparisons below depend on.

@@ -670,7 +670,7 @@ namespace GestionHeuresConduite.ViewModels
                 return; // Ignorer silencieusement
             }
             
-            ((System.Windows.Threading.DispatcherObject)System.Windows.Application.Current).Dispatcher.Invoke(() =>
+            System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
                 LogsConsole.Add(new ConsoleLog(type, message));
             });
@@ -682,7 +682,7 @@ namespace GestionHeuresConduite.ViewModels
         private async Task MettreAJourProgressionAsync(int progression, string message)
         {
             // Mise à jour interne silencieuse
-            await ((System.Windows.Threading.DispatcherObject)System.Windows.Application.Current).Dispatcher.InvokeAsync(() =>
+            await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
             {
                 // Updated on the UI dispatcher and awaited, so each step shows before the next one
                 // starts.
