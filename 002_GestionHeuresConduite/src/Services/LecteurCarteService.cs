@@ -215,14 +215,13 @@ namespace GestionHeuresConduite.Services
                     // 3. READ BINARY pour lire le contenu
                     
                     // Étape 1 : SELECT APPLICATION avec l'AID tachygraphe
-                    var aidReference = new byte[] { 0xFF, 0x54, 0x41, 0x43, 0x48, 0x4F };
                     var cmdSelectApp = new CommandApdu(IsoCase.Case3Short, SCardProtocol.T0 | SCardProtocol.T1)
                     {
                         CLA = 0x00,
                         INS = 0xA4, // SELECT
                         P1 = 0x04,  // Select by DF name
                         P2 = 0x0C,  // No data in response
-                        Data = aidReference
+                        Data = TachygrapheAPDU.AID_TACHOGRAPHE
                     };
                     var responseSelectApp = _isoReaderPCSC.Transmit(cmdSelectApp);
                     bool sw12OkSelectApp = responseSelectApp.SW1 == 0x90 && responseSelectApp.SW2 == 0x00;
@@ -473,14 +472,13 @@ namespace GestionHeuresConduite.Services
                     RapporterProgression(30, "Exploration de la structure de la carte...");
                     
                     // Sélectionner l'application tachygraphe
-                    var aidReference = new byte[] { 0xFF, 0x54, 0x41, 0x43, 0x48, 0x4F };
                     var cmdSelectApp = new CommandApdu(IsoCase.Case3Short, SCardProtocol.T0 | SCardProtocol.T1)
                     {
                         CLA = 0x00,
                         INS = 0xA4, // SELECT
                         P1 = 0x04,  // Select by DF name
                         P2 = 0x0C,  // No data in response
-                        Data = aidReference
+                        Data = TachygrapheAPDU.AID_TACHOGRAPHE
                     };
                     
                     var responseSelectApp = _isoReaderPCSC.Transmit(cmdSelectApp);
@@ -592,14 +590,13 @@ namespace GestionHeuresConduite.Services
                     RapporterProgression(30, "Sélection du fichier véhicules...");
                     
                     // Sélectionner l'application tachygraphe
-                    var aidReference = new byte[] { 0xFF, 0x54, 0x41, 0x43, 0x48, 0x4F };
                     var cmdSelectApp = new CommandApdu(IsoCase.Case3Short, SCardProtocol.T0 | SCardProtocol.T1)
                     {
                         CLA = 0x00,
                         INS = 0xA4, // SELECT
                         P1 = 0x04,  // Select by DF name
                         P2 = 0x0C,  // No data in response
-                        Data = aidReference
+                        Data = TachygrapheAPDU.AID_TACHOGRAPHE
                     };
                     
                     var responseSelect = _isoReaderPCSC.Transmit(cmdSelectApp);
@@ -607,7 +604,7 @@ namespace GestionHeuresConduite.Services
                     if (responseSelect.SW1 == 0x90 && responseSelect.SW2 == 0x00)
                     {
                         // ✅ 📁 EF VÉHICULES
-                        var cmdSelectEF = TachygrapheAPDU.SelectEF(0x0505);
+                        var cmdSelectEF = TachygrapheAPDU.SelectEF(TachygrapheAPDU.FileIds.VEHICLES_USED);
                         var responseEF = _isoReaderPCSC.Transmit(cmdSelectEF);
                         
                         if (responseEF.SW1 == 0x90 && responseEF.SW2 == 0x00)
@@ -678,14 +675,13 @@ namespace GestionHeuresConduite.Services
                     try
                     {
                         // 1️⃣ SELECT APPLICATION
-                        var aidTachygraphReference = new byte[] { 0xFF, 0x54, 0x41, 0x43, 0x48, 0x4F };
                         var cmdSelectApp = new CommandApdu(IsoCase.Case3Short, SCardProtocol.T0 | SCardProtocol.T1)
                         {
                             CLA = 0x00,
                             INS = 0xA4, // SELECT
                             P1 = 0x04,  // Select by DF name
                             P2 = 0x0C,  // No data in response
-                            Data = aidTachygraphReference
+                            Data = TachygrapheAPDU.AID_TACHOGRAPHE
                         };
                         var responseApp = _isoReaderPCSC.Transmit(cmdSelectApp);
                         
