@@ -87,7 +87,7 @@ public static class ActiviteProcessingService
 
         // Après le découpage, fusionner les activités continues du même type,
         // puis redécouper ce qui traverse encore minuit
-        return CouperActivitesTraversantMinuitRecursif(EtendreActivitesContinues(activitesDecoupees));
+        return CouperActivitesTraversantMinuitSansFusion(EtendreActivitesContinues(activitesDecoupees));
     }
 
     /// <summary>
@@ -181,7 +181,7 @@ public static class ActiviteProcessingService
     /// <summary>
     /// Découper les activités qui traversent minuit en segments quotidiens (deuxième passe, sans fusion)
     /// </summary>
-    private static List<Activite> CouperActivitesTraversantMinuitRecursif(List<Activite> activites)
+    private static List<Activite> CouperActivitesTraversantMinuitSansFusion(List<Activite> activites)
     {
         var activitesDecoupees = new List<Activite>();
         var timeZoneInfo = TimeZoneInfo.FindSystemTimeZoneById("Romance Standard Time");

@@ -223,8 +223,8 @@ namespace GestionHeuresConduite.Services
                         P2 = 0x0C,  // No data in response
                         Data = TachygrapheAPDU.AID_TACHOGRAPHE
                     };
-                    var responseSelectApp = _isoReaderPCSC.Transmit(cmdSelectApp);
-                    bool sw12OkSelectApp = responseSelectApp.SW1 == 0x90 && responseSelectApp.SW2 == 0x00;
+                    var responseSelect = _isoReaderPCSC.Transmit(cmdSelectApp);
+                    bool sw12OkSelect = responseSelect.SW1 == 0x90 && responseSelect.SW2 == 0x00;
                     
                     RapporterProgression(40, "Tentative de sélection du fichier d'identification...");
                     
@@ -232,7 +232,7 @@ namespace GestionHeuresConduite.Services
                     CommandApdu cmdSelectEF;
                     // EF 0520 is selected only when the application select returned 9000, and
                     // nothing is read unless both selects succeeded.
-                    if (sw12OkSelectApp)
+                    if (sw12OkSelect)
                     {
                         cmdSelectEF = new CommandApdu(IsoCase.Case3Short, SCardProtocol.T0 | SCardProtocol.T1)
                         {
@@ -242,9 +242,9 @@ namespace GestionHeuresConduite.Services
                             P2 = 0x0C,  // No data in response (ISO 7816)
                             Data = new byte[] { 0x05, 0x20 } // ✅ 0520 : identification
                         };
-                        sw12OkSelectApp = _isoReaderPCSC.Transmit(cmdSelectEF) is { SW1: 0x90, SW2: 0x00 };
+                        sw12OkSelect = _isoReaderPCSC.Transmit(cmdSelectEF) is { SW1: 0x90, SW2: 0x00 };
                     }
-                    if (!sw12OkSelectApp)
+                    if (!sw12OkSelect)
                         return null;
                     
                     RapporterProgression(60, "Lecture des données d'identification...");
@@ -481,10 +481,10 @@ namespace GestionHeuresConduite.Services
                         Data = TachygrapheAPDU.AID_TACHOGRAPHE
                     };
                     
-                    var responseSelectApp = _isoReaderPCSC.Transmit(cmdSelectApp);
+                    var responseSelect = _isoReaderPCSC.Transmit(cmdSelectApp);
                     
                     // Si l'application est sélectionnée, sélectionner le fichier des activités
-                    if (responseSelectApp.SW1 == 0x90 && responseSelectApp.SW2 == 0x00)
+                    if (responseSelect.SW1 == 0x90 && responseSelect.SW2 == 0x00)
                     {
                         var cmdSelectFile = new CommandApdu(IsoCase.Case3Short, SCardProtocol.T0 | SCardProtocol.T1)
                         {
@@ -495,13 +495,13 @@ namespace GestionHeuresConduite.Services
                             Data = new byte[] { 0x05, 0x04 } // ✅ 0504 pour activités
                         };
                         
-                        responseSelectApp = _isoReaderPCSC.Transmit(cmdSelectFile);
+                        responseSelect = _isoReaderPCSC.Transmit(cmdSelectFile);
                     }
                     
                     // This flag reflects the last SELECT that was sent, which is the EF select
                     // when the application select succeeded. Nothing is read when it failed.
-                    bool sw12OkSelectApp = responseSelectApp.SW1 == 0x90 && responseSelectApp.SW2 == 0x00;
-                    if (!sw12OkSelectApp)
+                    bool sw12OkSelect = responseSelect.SW1 == 0x90 && responseSelect.SW2 == 0x00;
+                    if (!sw12OkSelect)
                         return new List<Activite>();
                     
                     RapporterProgression(50, "Lecture des données d'activité...");
@@ -683,7 +683,7 @@ namespace GestionHeuresConduite.Services
                             P2 = 0x0C,  // No data in response
                             Data = TachygrapheAPDU.AID_TACHOGRAPHE
                         };
-                        var responseApp = _isoReaderPCSC.Transmit(cmdSelectApp);
+                        var responseSelect = _isoReaderPCSC.Transmit(cmdSelectApp);
                         
                         // 2️⃣ SELECT EF 0503 pour les événements
                         var cmdSelectEfDirect = new CommandApdu(IsoCase.Case3Short, SCardProtocol.T0 | SCardProtocol.T1)
@@ -694,12 +694,12 @@ namespace GestionHeuresConduite.Services
                             P2 = 0x0C,  // No data in response
                             Data = new byte[] { 0x05, 0x03 } // ✅ 0503 pour événements
                         };
-                        responseApp = _isoReaderPCSC.Transmit(cmdSelectEfDirect);
+                        responseSelect = _isoReaderPCSC.Transmit(cmdSelectEfDirect);
                         
                         // Only the EF select is checked. The application select result is
                         // overwritten by this response, so a failed AID select still lets the read
                         // go ahead whenever the EF select succeeds.
-                        if (responseApp.SW1 != 0x90 || responseApp.SW2 != 0x00)
+                        if (responseSelect.SW1 != 0x90 || responseSelect.SW2 != 0x00)
                         {
                             return new List<Evenement>();
                         }

@@ -179,14 +179,14 @@ namespace GestionHeuresConduite.Services
         {
             // Only same-day activities that start before the new one are counted, so later entries
             // on the same day are ignored.
-            var activited_du_jour = await _context.Activites
+            var activitesDuJour = await _context.Activites
                 .Where(a => a.ConducteurId == conducteurId 
                     && a.DateHeureDebut.Date == nouvelleActivite.DateHeureDebut.Date
                     && a.DateHeureDebut < nouvelleActivite.DateHeureDebut)
                 .OrderBy(a => a.DateHeureDebut)
                 .ToListAsync();
 
-            int tempsConduiteContinu = CalculerTempsConduiteContinu(activited_du_jour);
+            int tempsConduiteContinu = CalculerTempsConduiteContinu(activitesDuJour);
 
             if (nouvelleActivite.TypeActivite == TypeActivite.Conduite)
             {
@@ -199,7 +199,7 @@ namespace GestionHeuresConduite.Services
                 }
             }
 
-            int tempsConduiteJournalier = activited_du_jour
+            int tempsConduiteJournalier = activitesDuJour
                 .Where(a => a.TypeActivite == TypeActivite.Conduite)
                 .Sum(a => a.DureeMinutes);
 

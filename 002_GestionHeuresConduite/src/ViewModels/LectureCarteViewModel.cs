@@ -515,14 +515,14 @@ namespace GestionHeuresConduite.ViewModels
             else
             {
                 // Détacher les entités suivies correspondant au conducteur existant
-                var entityAExister = _context.ChangeTracker.Entries<Conducteur>()
+                var entitesSuivies = _context.ChangeTracker.Entries<Conducteur>()
                     .Where(e => e.Entity.Id == conducteurExistant.Id)
                     .ToList();
                 // The lookup above uses AsNoTracking, so conducteurExistant is a fresh instance.
                 // Any tracked Conducteur with the same Id, for example from an earlier import on
                 // this shared context, must be detached first, or Update throws because two
                 // instances share one key.
-                foreach (var entity in entityAExister)
+                foreach (var entity in entitesSuivies)
                 {
                     entity.State = EntityState.Detached;
                 }
