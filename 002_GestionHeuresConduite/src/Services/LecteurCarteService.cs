@@ -22,11 +22,11 @@ namespace GestionHeuresConduite.Services
         private string _nomLecteurPCSC;
         private bool _estConnecte;
         private Conducteur _conducteurActuel;
-        private byte[]? _donneesActivitesCache; // ✅ Cache des données d'activité pour l'utiliser dans ParserEvenements
-        private byte[]? _dernieresDonneesActivites; // ✅ Dernières données d'activités parsées pour extraire les distances quotidiennes
+        private byte[]? _donneesActivitesCache; // Cache des données d'activité pour l'utiliser dans ParserEvenements
+        private byte[]? _dernieresDonneesActivites; // Dernières données d'activités parsées pour extraire les distances quotidiennes
         
-        // ✅ Option pour activer/désactiver PC/SC (true = PC/SC, false = RS232 direct)
-        private const bool UTILISER_PCSC = true; // ✅ PC/SC activé
+        // Option pour activer/désactiver PC/SC (true = PC/SC, false = RS232 direct)
+        private const bool UTILISER_PCSC = true; // PC/SC activé
         
         public Conducteur? ConducteurActuel => _conducteurActuel;
         
@@ -209,7 +209,7 @@ namespace GestionHeuresConduite.Services
                 {
                     RapporterProgression(20, "Exploration de la structure de la carte Stoneridge...");
                     
-                    // ✅ Séquence standard pour cartes de conducteur selon ISO 7816-4 :
+                    // Séquence standard pour cartes de conducteur selon ISO 7816-4 :
                     // 1. SELECT APPLICATION (AID tachygraphe : FF 54 41 43 48 4F)
                     // 2. SELECT EF (Fichier Élémentaire) pour l'identification
                     // 3. READ BINARY pour lire le contenu
@@ -240,7 +240,7 @@ namespace GestionHeuresConduite.Services
                             INS = 0xA4, // SELECT (ISO 7816)
                             P1 = 0x02,  // SELECT (ISO 7816)
                             P2 = 0x0C,  // No data in response (ISO 7816)
-                            Data = new byte[] { 0x05, 0x20 } // ✅ 0520 : identification
+                            Data = new byte[] { 0x05, 0x20 } // 0520 : identification
                         };
                         sw12OkSelect = _isoReaderPCSC.Transmit(cmdSelectEF) is { SW1: 0x90, SW2: 0x00 };
                     }
@@ -257,7 +257,7 @@ namespace GestionHeuresConduite.Services
                     // Lire le contenu du fichier
                     while (offset < 1024)
                     {
-                        // ✅ Toujours partir en lecture longue (0xFF)
+                        // Toujours partir en lecture longue (0xFF)
                         var cmdRead = new CommandApdu(IsoCase.Case2Short, SCardProtocol.T0 | SCardProtocol.T1)
                         {
                             CLA = 0x00,
@@ -380,7 +380,7 @@ namespace GestionHeuresConduite.Services
         }
 
         /// <summary>
-        /// ✅ Export JSON : synthèse des activités (heures + km)
+        /// Export JSON : synthèse des activités (heures + km)
         /// </summary>
         private async Task SauvegarderActivitesJsonAsync(List<Activite> activites)
         {
@@ -401,7 +401,7 @@ namespace GestionHeuresConduite.Services
                 var nomFichier = $"activites_parsees_{horodatage}.json";
                 var cheminFichier = Path.Combine(dossierExport, nomFichier);
 
-                // ✅ SÉPARER HEURES et KM : Créer des plages séparées pour exploitation précise
+                // SÉPARER HEURES et KM : Créer des plages séparées pour exploitation précise
                 var activitesDetail = activites.Select(a => 
                     new {
                         // Horaires CONVERSION en double format : local + UTC
@@ -492,7 +492,7 @@ namespace GestionHeuresConduite.Services
                             INS = 0xA4, // SELECT
                             P1 = 0x02,  // SELECT FILE
                             P2 = 0x0C,  // No data in response
-                            Data = new byte[] { 0x05, 0x04 } // ✅ 0504 pour activités
+                            Data = new byte[] { 0x05, 0x04 } // 0504 pour activités
                         };
                         
                         responseSelect = _isoReaderPCSC.Transmit(cmdSelectFile);
@@ -512,7 +512,7 @@ namespace GestionHeuresConduite.Services
                     
                     for (int i = 0; i < maxIterations; i++)
                     {
-                        var cmdRead = TachygrapheAPDU.ReadBinary(offset, 0xFF); // ✅ 0xFF pour lire plus par appel
+                        var cmdRead = TachygrapheAPDU.ReadBinary(offset, 0xFF); // 0xFF pour lire plus par appel
                         var responseRead = _isoReaderPCSC.Transmit(cmdRead);
                         
                         // Any status other than 9000 ends the read and keeps the bytes gathered so
@@ -539,10 +539,10 @@ namespace GestionHeuresConduite.Services
                     // Parser les activités
                     var donneesArray = donneesActivites.ToArray();
                     
-                    // ✅ Sauvegarder les données pour extraction distances quotidiennes
+                    // Sauvegarder les données pour extraction distances quotidiennes
                     _dernieresDonneesActivites = donneesArray;
                     
-                    // ✅ Sauvegarder dans le cache pour l'utiliser dans ParserEvenements
+                    // Sauvegarder dans le cache pour l'utiliser dans ParserEvenements
                     _donneesActivitesCache = donneesArray;
                     
                     // Date de délivrance comme fallback pour la date réelle
@@ -603,7 +603,7 @@ namespace GestionHeuresConduite.Services
                     
                     if (responseSelect.SW1 == 0x90 && responseSelect.SW2 == 0x00)
                     {
-                        // ✅ 📁 EF VÉHICULES
+                        // EF VÉHICULES
                         var cmdSelectEF = TachygrapheAPDU.SelectEF(TachygrapheAPDU.FileIds.VEHICLES_USED);
                         var responseEF = _isoReaderPCSC.Transmit(cmdSelectEF);
                         
@@ -692,7 +692,7 @@ namespace GestionHeuresConduite.Services
                             INS = 0xA4, // SELECT
                             P1 = 0x02,  // SELECT FILE
                             P2 = 0x0C,  // No data in response
-                            Data = new byte[] { 0x05, 0x03 } // ✅ 0503 pour événements
+                            Data = new byte[] { 0x05, 0x03 } // 0503 pour événements
                         };
                         responseSelect = _isoReaderPCSC.Transmit(cmdSelectEfDirect);
                         
@@ -707,7 +707,7 @@ namespace GestionHeuresConduite.Services
                         // 3️⃣ READ BINARY
                         var dataEvenements = new List<byte>();
                         ushort offset = 0;
-                        int tailleLecture = 255; // ✅ Lecture par blocs de 255 octets
+                        int tailleLecture = 255; // Lecture par blocs de 255 octets
                         
                         // The loop stops once the offset reaches 288. A read that starts below 288
                         // can still return a full 255 bytes, so up to 510 bytes can be collected
@@ -721,7 +721,7 @@ namespace GestionHeuresConduite.Services
                             // no data ends the loop through the empty-data test below.
                             var dataRead = responseRead.GetData();
                             
-                            // ✅ FIN de fichier si pas de données
+                            // FIN de fichier si pas de données
                             if (dataRead == null || dataRead.Length == 0)
                             {
                                 break;
@@ -730,7 +730,7 @@ namespace GestionHeuresConduite.Services
                             dataEvenements.AddRange(dataRead);
                             offset += (ushort)dataRead.Length;
                             
-                            // ✅ Fin de fichier si lecture partielle (< 255 octets)
+                            // Fin de fichier si lecture partielle (< 255 octets)
                             if (dataRead.Length < tailleLecture)
                             {
                                 break;
@@ -746,7 +746,7 @@ namespace GestionHeuresConduite.Services
                             return new List<Evenement>();
                         }
                         
-                        // ✅ Passer aussi les activités au parseur
+                        // Passer aussi les activités au parseur
                         // The current driver's Id is used when a driver is known, otherwise 1.
                         var evenements = TachygrapheParser.ParserEvenements(donneesArray, _conducteurActuel?.Id ?? 1, _donneesActivitesCache);
                         
@@ -756,7 +756,7 @@ namespace GestionHeuresConduite.Services
                     }
                     catch (Exception)
                     {
-                        // ✅ Essayer de synthétiser des événements depuis les activités
+                        // Essayer de synthétiser des événements depuis les activités
                         if (_donneesActivitesCache != null)
                         {
                             return TachygrapheParser.ParserEvenements(new byte[0], _conducteurActuel?.Id ?? 1, _donneesActivitesCache);

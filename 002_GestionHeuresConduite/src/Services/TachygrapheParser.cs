@@ -1049,7 +1049,7 @@ namespace GestionHeuresConduite.Services
             // Analyser chaque période
             foreach (var (debut, fin, activitesDeLaPeriode) in periodesGlobales)
             {
-                // ÉTAPE 0: Fusionner les repos successifs séparés de <= 1min
+                // Fusionner les repos successifs séparés de <= 1min
                 var activitesNettoyees = new List<Activite>();
                 
                 for (int idx = 0; idx < activitesDeLaPeriode.Count; idx++)
@@ -1235,7 +1235,7 @@ namespace GestionHeuresConduite.Services
             // Analyser chaque période pour les infractions R243-19
             foreach (var (debut, fin, activitesDeLaPeriode) in periodesGlobales)
             {
-                // ÉTAPE 0: Fusionner les repos successifs séparés de <= 1min
+                // Fusionner les repos successifs séparés de <= 1min
                 var activitesNettoyees = new List<Activite>();
                 
                 for (int idx = 0; idx < activitesDeLaPeriode.Count; idx++)

@@ -578,7 +578,7 @@ namespace GestionHeuresConduite.ViewModels
             // driver. The objects read from the card are never attached themselves.
             foreach (var activite in activites)
             {
-                // ✅ IMPORT DES DONNÉES BRUTES EXTRAITES DE LA CARTE
+                // IMPORT DES DONNÉES BRUTES EXTRAITES DE LA CARTE
                 // Les données (dates, types, véhicules, lieux) sont extraites fidèlement
                 // sans aucune conversion ni transformation
                 var nouvelleActivite = new Activite
