@@ -66,9 +66,6 @@ namespace GestionHeuresConduite.Services
             int row = dataStartRow;
             foreach (var activite in activites)
             {
-                // The result is not used and has no effect on the layout.
-                worksheet.Row(row);
-                
                 // Dates and times are written as formatted text, not as date values, so the
                 // spreadsheet cannot sort or compute on them as dates.
                 worksheet.Cells[row, 1].Value = activite.DateHeureDebutLocale.ToString("dd/MM/yyyy");
